@@ -1,0 +1,36 @@
+using System;
+using UnityEngine;
+
+[Serializable]
+public class LocalizTable : ScriptableObject
+{
+	[HideInInspector] [SerializeField]
+	public string sheetName = string.Empty;
+	[HideInInspector] [SerializeField]
+	public string worksheetName = string.Empty;
+
+			
+	public LocalizTableData[] dataArray = null;
+	
+	
+	[ExposePropertyAttribute]
+	public string SheetName
+	{
+		get { return sheetName; }
+		set { sheetName = value; }
+	}		
+
+	[ExposePropertyAttribute]
+	public string WorksheetName
+	{
+		get { return worksheetName; }
+		set { worksheetName = value; }
+	}		
+private void OnEnable()
+{
+	if( dataArray == null )
+	{
+		dataArray = new LocalizTableData[0];
+	}
+}
+}
