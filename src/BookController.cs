@@ -309,7 +309,7 @@ public class BookController : MonoBehaviour
         return BundlesController.instance.GetIntroLocation();
     }
 
-    public void CloseBook(bool _forced)
+    public void CloseBook(bool _forced = false)
     {
         if (_forced && LoadData.WasCurrentChapterPaid)
         {

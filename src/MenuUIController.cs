@@ -852,7 +852,7 @@ public class MenuUIController : MonoBehaviour
 
 public static class HelpUI
 {
-	public static RectTransform DuplicateTF(RectTransform _pattern_tf)
+	public static RectTransform DuplicateTF(this RectTransform _pattern_tf)
 	{
 		RectTransform _instance = GameObject.Instantiate(_pattern_tf.gameObject).GetComponent<RectTransform>();
 		_instance.parent = _pattern_tf.parent;
@@ -882,22 +882,22 @@ public static class HelpUI
 		return _instance;
 	}
 
-	public static Text ChildTxt(Transform _tf, string _name)
+	public static Text ChildTxt(this Transform _tf, string _name)
 	{
 		return _tf.Find(_name).gameObject.GetComponent<Text>();
 	}
 
-	public static RectTransform ChildRTF(Transform _tf, string _name)
+	public static RectTransform ChildRTF(this Transform _tf, string _name)
 	{
 		return _tf.Find(_name).gameObject.GetComponent<RectTransform>();
 	}
 
-	public static RectTransform RTF(Transform _tf)
+	public static RectTransform RTF(this Transform _tf)
 	{
 		return _tf.gameObject.GetComponent<RectTransform>();
 	}
 
-	public static Image ChildImg(Transform _tf, string _name)
+	public static Image ChildImg(this Transform _tf, string _name)
 	{
 		return _tf.Find(_name).gameObject.GetComponent<Image>();
 	}

@@ -6,9 +6,6 @@ using UnityEngine.EventSystems;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using ArticyFlowResults;
-using ArticyAsset;
-using ArticyFlowAPI;
 
 public class UIBookInfo : MonoBehaviour
 { 

@@ -1,0 +1,9 @@
+namespace UnityQuickSheet
+{
+    public enum TokenType
+    {
+        Comma,
+        Quote,
+        Value
+    }
+}

@@ -1,0 +1,149 @@
+// Part of the stand-in of the Unity engine: PlayerPrefs (a JSON file in the data folder) and JsonUtility (Newtonsoft.Json with Unity's rules).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
+
+namespace UnityEngine
+{
+    public static class PlayerPrefs
+    {
+        static JObject data;
+
+        static string FilePath => Path.Combine(EngineHost.DataFolder, "PlayerPrefs.json");
+
+        static JObject Data => data ??= File.Exists(FilePath) ? JObject.Parse(File.ReadAllText(FilePath)) : new JObject();
+
+        internal static void ResetCache()
+        {
+            data = null;
+        }
+
+        static void Put(string _key, JToken _value)
+        {
+            Data[_key] = _value;
+            Save();
+        }
+
+        static T Get<T>(string _key, JTokenType _type, T _default)
+        {
+            return Data.TryGetValue(_key, out JToken _v) && _v.Type == _type ? _v.ToObject<T>() : _default;
+        }
+
+        public static void SetString(string _key, string _value) { Put(_key, _value); }
+        public static void SetInt(string _key, int _value) { Put(_key, _value); }
+        public static void SetFloat(string _key, float _value) { Put(_key, _value); }
+        public static string GetString(string _key, string _default = "") { return Get(_key, JTokenType.String, _default); }
+        public static int GetInt(string _key, int _default = 0) { return Get(_key, JTokenType.Integer, _default); }
+        public static float GetFloat(string _key, float _default = 0f) { return Get(_key, JTokenType.Float, _default); }
+        public static bool HasKey(string _key) { return Data.ContainsKey(_key); }
+
+        public static void DeleteKey(string _key)
+        {
+            Data.Remove(_key);
+            Save();
+        }
+
+        public static void DeleteAll()
+        {
+            Data.RemoveAll();
+            Save();
+        }
+
+        public static void Save()
+        {
+            File.WriteAllText(FilePath, Data.ToString());
+        }
+    }
+
+    public static class JsonUtility
+    {
+        // Unity's rules: public or [SerializeField] instance fields (no properties, readonly or [NonSerialized]) of serializable types
+        class UnityRules : DefaultContractResolver
+        {
+            protected override List<MemberInfo> GetSerializableMembers(Type _type)
+            {
+                var _members = new List<MemberInfo>();
+                for (Type _t = _type; _t != null && _t != typeof(object); _t = _t.BaseType)
+                {
+                    if (_t.Assembly == typeof(Object).Assembly && typeof(Object).IsAssignableFrom(_t))
+                        continue;
+                    var _own = new List<MemberInfo>();
+                    foreach (FieldInfo _f in _t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if ((_f.IsPublic || _f.IsDefined(typeof(SerializeField))) && !_f.IsDefined(typeof(NonSerializedAttribute)) && !_f.IsInitOnly && Storable(_f.FieldType))
+                            _own.Add(_f);
+                    _members.InsertRange(0, _own);
+                }
+                return _members;
+            }
+
+            protected override JsonProperty CreateProperty(MemberInfo _member, MemberSerialization _serialization)
+            {
+                JsonProperty _p = base.CreateProperty(_member, _serialization);
+                _p.Readable     = true;
+                _p.Writable     = true;
+                return _p;
+            }
+
+            static bool Storable(Type _t)
+            {
+                if (_t.IsArray)
+                    return _t.GetArrayRank() == 1 && Storable(_t.GetElementType());
+                if (_t.IsGenericType)
+                    return _t.GetGenericTypeDefinition() == typeof(List<>) && Storable(_t.GetGenericArguments()[0]);
+                if (_t.IsPrimitive || _t.IsEnum || _t == typeof(string))
+                    return true;
+                if (typeof(Object).IsAssignableFrom(_t) || _t == typeof(object) || _t.IsAbstract)
+                    return false;
+                return _t.IsDefined(typeof(SerializableAttribute), false) || (_t.IsValueType && _t.Assembly == typeof(Object).Assembly);
+            }
+        }
+
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings
+        {
+            ContractResolver      = new UnityRules(),
+            ConstructorHandling   = ConstructorHandling.AllowNonPublicDefaultConstructor,
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
+        };
+
+        public static T FromJson<T>(string _json)
+        {
+            return (T)FromJson(_json, typeof(T));
+        }
+
+        public static object FromJson(string _json, Type _type)
+        {
+            if (string.IsNullOrEmpty(_json))
+                return null;
+            try
+            {
+                return JsonConvert.DeserializeObject(_json, _type, settings);
+            }
+            catch (JsonException _e)
+            {
+                throw new ArgumentException("JSON parse error: " + _e.Message, _e);
+            }
+        }
+
+        // fills an existing object (a ScriptableObject loaded from Resources)
+        internal static void Populate(string _json, object _target)
+        {
+            try
+            {
+                JsonConvert.PopulateObject(_json, _target, settings);
+            }
+            catch (JsonException _e)
+            {
+                throw new ArgumentException("JSON parse error: " + _e.Message, _e);
+            }
+        }
+
+        public static string ToJson(object _obj, bool _pretty_print = false)
+        {
+            return _obj == null ? "" : JsonConvert.SerializeObject(_obj, _pretty_print ? Formatting.Indented : Formatting.None, settings);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Starts the game as the README's start command does: the server stand-in in-process, the proxy setting pointing at it,
+// a data folder of the test's own, then the scene (one GameObject with GameController) and frames.
+public static class GameFixture
+{
+    static WebApplication server;
+
+    public static string ServerUp()
+    {
+        if (server == null)
+        {
+            server = BookServerApp.Start("http://127.0.0.1:0");
+        }
+        string _address = server.Urls.First();
+        HttpClient.DefaultProxy = new WebProxy(_address);
+        return _address;
+    }
+
+    // Nothing listens on the discard port: every request fails as with no connection.
+    public static void ServerDown()
+    {
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
+    }
+
+    public static string NewDataFolder()
+    {
+        string _dir = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(_dir);
+        return _dir;
+    }
+
+    // Loads the scene on the given data folder (a new one when null) and runs no frame yet.
+    public static void Start(string _data_folder = null)
+    {
+        Environment.SetEnvironmentVariable("PROGRAM_DATA_DIR", _data_folder ?? NewDataFolder());
+        EngineHost.Reset();
+        EngineHost.LoadScene(() => new GameObject("GameController").AddComponent<GameController>());
+    }
+
+    // Starts the game on the server stand-in and runs frames until the boot loading screen is closed.
+    public static GameController Boot(string _data_folder = null)
+    {
+        ServerUp();
+        Start(_data_folder);
+        Assert.True(EngineHost.RunUntil(() => !GameController.instance.MenuUI.GameLoadingUI.isOpened(), 900), "the game did not boot");
+        NoErrors();
+        return GameController.instance;
+    }
+
+    public static void NoErrors()
+    {
+        Assert.True(EngineHost.Errors.Count == 0, string.Join("\n", EngineHost.Errors));
+    }
+}

@@ -1,0 +1,131 @@
+using UnityEngine;
+using Xunit;
+
+// Окно книги перед чтением и загрузка книги (issue 5, job 1); выход из книги и возвращение (job 6)
+public class PreBookTests
+{
+    static GameController GC => GameController.instance;
+    static MenuUIController Menu => GameController.instance.MenuUI;
+    static PreBookUIController PreBook => GameController.instance.MenuUI.PreBookUI;
+    static BookController Book => GameController.instance.BookC;
+    static string PreBookName => PreBook.RootGO.transform.ChildTxt("Name").text;
+
+    // карточки книг строки _row главного экрана (0 - "недавние")
+    static List<GameObject> Cards(int _row)
+    {
+        Transform _rows = Menu.GenreBlockRecent.parent;
+        List<Transform> _active = new List<Transform>();
+        for (int i = 0; i < _rows.childCount; i++)
+        {
+            Transform _r = _rows.GetChild(i);
+            if (_r.gameObject.activeSelf && _r.gameObject.GetComponents<UICategoryPattern>().Length > 0)
+                _active.Add(_r);
+        }
+        List<GameObject> _cards = new List<GameObject>();
+        for (int i = 0; i < _active[_row].childCount; i++)
+        {
+            GameObject _c = _active[_row].GetChild(i).gameObject;
+            if (_c.GetComponents<PressBookAnim>().Length > 0)
+                _cards.Add(_c);
+        }
+        return _cards;
+    }
+
+    static void TapCard(string _id)
+    {
+        string _name = LocalizController.instance.GetBookName(_id);
+        for (int _row = 1; !(PreBook.isOpened() && PreBookName == _name); _row++)
+            foreach (GameObject _card in Cards(_row))
+                if (!(PreBook.isOpened() && PreBookName == _name))
+                    EngineHost.Tap(_card);
+    }
+
+    static void Read()
+    {
+        PreBook.ContinueHandler(false);
+        Assert.True(Menu.SponsorUI.isOpened(), "no sponsor screen for a free player");
+        Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow, 3000), "the book did not open");
+        Assert.False(Menu.SponsorUI.isOpened() || Menu.isLoadingScreenOpened());
+        Assert.False(Menu.MainScreen.activeSelf || PreBook.isOpened());
+    }
+
+    [Fact]
+    public void PreBookWindowAndStartingToRead()
+    {
+        GameFixture.Boot();
+        TapCard("Sample");
+        Transform _root = PreBook.RootGO.transform;
+        Assert.Equal("1/2", _root.ChildTxt("Progress").text);
+        Assert.Equal(GC.ServerM.getBookInfoByID("Sample").PreviewInfo.GetPreviewCover(), _root.ChildImg("Cover").sprite);
+        Assert.Equal(LocalizController.instance.GetBookChapterDescription("Sample", 1), _root.ChildTxt("Description").text);
+
+        // без ключей новая глава ведёт в магазин ключей
+        int _keys = GC.DataC.Keys;
+        GC.DataC.ChangeCurrencies(0, -_keys, true);
+        PreBook.ContinueHandler(false);
+        Assert.True(EngineHost.RunUntil(() => Menu.ShopUI.isOpened(), 300), "no shop without keys");
+        Assert.False(Menu.SponsorUI.isOpened());
+        Menu.CloseShopScreen();
+        GC.DataC.ChangeCurrencies(0, _keys, true);
+
+        // спонсорский экран: "пропустить" - окно VIP, его закрытие - отсчёт и реклама; скачивание не удалось - окно ошибки
+        GameFixture.ServerDown();
+        PreBook.ContinueHandler(false);
+        Assert.True(Menu.SponsorUI.isOpened());
+        Menu.SponsorUI.Skip();
+        Assert.True(Menu.VIPUI.isOpened());
+        Menu.VIPUI.Close();
+        Assert.True(EngineHost.RunUntil(() => Menu.InformationWindowRoot.ChildTxt("Text").text.Contains("Ошибка скачивания"), 600), "no download error");
+        Assert.False(Menu.isLoadingScreenOpened() || Book.IsOpeningRightNow);
+        Assert.Equal(_keys - 1, (int)GC.DataC.Keys);
+        Menu.CloseInformationWindowByBigButton();
+
+        // оплаченная глава: ключ больше не тратится, бандлы скачиваются, книга открывается
+        GameFixture.ServerUp();
+        Read();
+        Assert.Equal(1f, Menu.LoadingScreenFillLine.fillAmount);
+        Assert.Equal("Sample", Book.BookID);
+        Assert.Equal(_keys - 1, (int)GC.DataC.Keys);
+        GameFixture.NoErrors();
+    }
+
+    [Fact]
+    public void LeavingAndComingBack()
+    {
+        string _folder = GameFixture.NewDataFolder();
+        GameFixture.Boot(_folder);
+        TapCard("Sample");
+        Read();
+        UIBookInfo _ui = Book.GetBookUIC();
+        _ui.AcceptNameHandler();
+        _ui.AcceptChoosingLook();
+        GameObject _wrapper = _ui.RootTF.Find("TopAndCharacter").Find("Root").Find("ContinueHandlerWrapper").gameObject;
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(EngineHost.RunUntil(() => _wrapper.activeInHierarchy, 300));
+            EngineHost.Tap(_wrapper);
+        }
+        EngineHost.RunFrames(2);
+        string _phrase = Book.FlowPlayer.GetCurrentObjectId();
+
+        // "домой": книга закрыта, прогресс сохранён, книга первая в "недавних"
+        EngineHost.Tap(_ui.RootTF.Find("TopAndCharacter").Find("Root").Find("TopBlock").Find("HomeButton").gameObject);
+        EngineHost.RunFrames(2);
+        Assert.False(Book.IsOpeningRightNow);
+        Assert.True(Menu.MainScreen.activeSelf);
+        Assert.Equal(_phrase, GC.DataC.GetBookData("Sample").GetSnapshot(ESnapshotType.LastDialogPhrase).EntryObjectID);
+        EngineHost.Tap(Cards(0)[0]);
+        Assert.Equal(LocalizController.instance.GetBookName("Sample"), PreBookName);
+        PreBook.Close();
+
+        // новый запуск игры: книга продолжается с последней фразы, ключ не тратится
+        GameFixture.Boot(_folder);
+        int _keys = GC.DataC.Keys;
+        TapCard("Sample");
+        Assert.Equal("Продолжить", PreBook.RootGO.transform.Find("ReadButton").ChildTxt("Text").text);
+        Read();
+        Assert.True(EngineHost.RunUntil(() => Book.FlowPlayer.GetCurrentObjectId() == _phrase, 300));
+        Assert.Equal(_keys, (int)GC.DataC.Keys);
+        GameFixture.NoErrors();
+    }
+}
