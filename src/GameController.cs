@@ -38,10 +38,11 @@ public class GameController : MonoBehaviour
     private bool MenuWasInited;
     private bool AskedAfterThisChapter, PushAskIsOpened;
 
+    // в Awake - только то, что может понадобиться чужим Start; сам запуск - в Start, когда все Awake уже прошли
     void Awake()
     {
-        instance = this;
-        DataC = new SaveLoadSystem();
+        instance    = this;
+        DataC       = new SaveLoadSystem();
         LocalizC.Init();
     }
 

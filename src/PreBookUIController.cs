@@ -28,19 +28,27 @@ public class PreBookUIController : MonoBehaviour
         }
     }
 
+    //прогресс - как на карточке книги; данные книги берутся из сохранения, не из BookController
     public void Reload()
     {
         AvailableBookInfo _info = GC.ServerM.getBookInfoByID(BookID);
         int _max                = _info.Profile.GetAvailableChaptersCount(true);
-        int _ch_n               = Math.Min(GC.BookC.GetActualChapterN(BookID), _max);
+        int _done               = GC.DataC.GetCurrentChapterInBook(BookID);
         Transform _root         = RootGO.transform;
 
         _root.ChildImg("Cover").sprite    = _info.PreviewInfo.GetPreviewCover();
         _root.ChildTxt("Name").text        = LocalizController.instance.GetBookName(BookID);
-        _root.ChildTxt("Description").text = LocalizController.instance.GetBookChapterDescription(BookID, _ch_n);
-        _root.ChildTxt("Progress").text    = _ch_n + "/" + _max;
-        _root.Find("ReadButton").ChildTxt("Text").text    = Localiz.Native(GC.BookC.GetBookLoadData().WasCurrentChapterPaid ? "Продолжить" : "Читать");
+        _root.ChildTxt("Description").text = LocalizController.instance.GetBookChapterDescription(BookID, Math.Min(ChapterN(), _max));
+        _root.ChildTxt("Progress").text    = _done + "/" + _max;
+        _root.Find("ReadButton").ChildTxt("Text").text    = Localiz.Native(GC.DataC.GetBookData(BookID).WasCurrentChapterPaid ? "Продолжить" : "Читать");
         _root.Find("RestartButton").ChildTxt("Text").text = Localiz.Native("Начать заново");
+    }
+
+    //глава, на которой игрок (с 1), как BookController.GetActualChapterN, но не трогая данные открытой книги
+    int ChapterN()
+    {
+        StorySnapshot _snapshot = GC.DataC.GetBookData(BookID).GetSnapshot(ESnapshotType.LastDialogPhrase);
+        return _snapshot == null ? 1 : _snapshot.CurrentChapterIndex + 1;
     }
 
     public void Close()
@@ -75,7 +83,7 @@ public class PreBookUIController : MonoBehaviour
 
         AvailableBookInfo _info = GC.ServerM.getBookInfoByID(BookID);
         bool _vip               = ShopInfo.GetVIPSubscriptionState();
-        int _ch_n               = GC.BookC.GetActualChapterN(BookID);
+        int _ch_n               = ChapterN();
 
         if (_ch_n > _info.Profile.GetAvailableChaptersCount(_vip))
         {
@@ -87,13 +95,12 @@ public class PreBookUIController : MonoBehaviour
             return;
         }
 
-        Read(GC.BookC.GetBookLoadData().WasCurrentChapterPaid, !_back_to_story);
+        Read(GC.DataC.GetBookData(BookID).WasCurrentChapterPaid, !_back_to_story);
     }
 
     //из окна конца главы (UIBookInfo.LoadNextChapter), после Open(id, true)
     public void LoadNextChapter(bool _continue)
     {
-        GC.BookC.GetActualChapterN(BookID);
         Read(_continue, true);
     }
 
@@ -131,7 +138,7 @@ public class PreBookUIController : MonoBehaviour
     //новая глава стоит ключ (или алмазы у книг, открываемых за алмазы); без них - магазин
     bool PayForChapter()
     {
-        BookLoadData _data = GC.BookC.GetBookLoadData();
+        BookLoadData _data = GC.DataC.GetBookData(BookID);
         if (_data.WasCurrentChapterPaid)
         {
             return true;
@@ -150,14 +157,15 @@ public class PreBookUIController : MonoBehaviour
 
         GC.DataC.ChangeCurrencies(_diamonds ? -_price : 0, _diamonds ? 0 : -_price, true);
 
-        _data.WasCurrentChapterPaid      = true;
-        _data.NeedToInitializeNewChapter = _data.GetSnapshot(ESnapshotType.LastDialogPhrase) != null;
-        GC.DataC.SetBookData(BookID, _data);
-
         if (string.IsNullOrEmpty(GC.DataC.Data.Stats.PlayerFirstStory))
         {
             GC.DataC.Data.Stats.PlayerFirstStory = BookID;
         }
+
+        //глава после конца предыдущей начнётся с точки входа (BookController.OpenBook)
+        _data.WasCurrentChapterPaid      = true;
+        _data.NeedToInitializeNewChapter = _data.GetSnapshot(ESnapshotType.LastDialogPhrase) != null;
+        GC.DataC.SetBookData(BookID, _data);
         return true;
     }
 
@@ -167,7 +175,6 @@ public class PreBookUIController : MonoBehaviour
         int _ch_n                = GC.BookC.GetActualChapterN(_id);
         MenuUIController _mui    = GC.MenuUI;
         BundlesController _bc    = BundlesController.instance;
-        bool _loaded             = GC.BookC.BookID == _id && _bc.IsBookLoaded();
         bool _failed             = false;
 
         Action _open = () =>
@@ -177,8 +184,8 @@ public class PreBookUIController : MonoBehaviour
             GC.BookC.OpenBook(_id, _continue);
         };
 
-        //та же книга и та же глава уже загружены: просто вернуться в неё
-        if (_loaded && _continue)
+        //продолжение уже загруженной главы: просто вернуться в книгу
+        if (_continue && GC.BookC.BookID == _id && _bc.IsBookLoaded())
         {
             _open();
             return;
@@ -199,24 +206,16 @@ public class PreBookUIController : MonoBehaviour
             _mui.OpenDowloadBundleError(_err, null);
         };
 
-        Action _load_chapter = () =>
-        {
-            _bc.LoadChapter(_ch_n, _continue, (bool _ok) => { _mui.HideLoadingScreen(); },
-                            (float _p) => { _mui.SetLoadinScreenProgress(50 + Mathf.RoundToInt(_p * 50f)); }, _error);
-        };
-
         _mui.ShowLoadingScreen(_id);
         _mui.SetLoadinScreenProgress(0);
         _mui.SetEndLoadingFunc(_open);
 
-        if (_loaded)
+        //скачанное раньше BundlesManager берёт из памяти; половина полосы - bin и ресурсы, половина - главы
+        _bc.LoadBook(_id, _continue, (bool _book_ok) =>
         {
-            _load_chapter();
-        }
-        else
-        {
-            _bc.LoadBook(_id, _continue, (bool _ok) => { _load_chapter(); },
-                         (float _p) => { _mui.SetLoadinScreenProgress(Mathf.RoundToInt(_p * 50f)); }, _error);
-        }
+            _bc.LoadChapter(_ch_n, _continue, (bool _ok) => { _mui.HideLoadingScreen(); },
+                            (float _p) => { _mui.SetLoadinScreenProgress(50 + Mathf.RoundToInt(_p * 50f)); }, _error);
+        },
+        (float _p) => { _mui.SetLoadinScreenProgress(Mathf.RoundToInt(_p * 50f)); }, _error);
     }
 }

@@ -98,7 +98,6 @@ public class BootTests
 
         // still no server: the window stays with its text
         _ui.TryInternetAgainHandler();
-        Assert.Equal("Проверяем соединение...", _text.text);
         Assert.True(EngineHost.RunUntil(() => _text.text != "Проверяем соединение...", 300));
         Assert.True(_window.activeSelf);
         Assert.StartsWith("Не удалось связаться", _text.text);

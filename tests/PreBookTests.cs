@@ -31,13 +31,16 @@ public class PreBookTests
         return _cards;
     }
 
-    static void TapCard(string _id)
+    static GameObject TapCard(string _id)
     {
         string _name = LocalizController.instance.GetBookName(_id);
-        for (int _row = 1; !(PreBook.isOpened() && PreBookName == _name); _row++)
+        for (int _row = 1; ; _row++)
             foreach (GameObject _card in Cards(_row))
-                if (!(PreBook.isOpened() && PreBookName == _name))
-                    EngineHost.Tap(_card);
+            {
+                EngineHost.Tap(_card);
+                if (PreBook.isOpened() && PreBookName == _name)
+                    return _card;
+            }
     }
 
     static void Read()
@@ -53,10 +56,10 @@ public class PreBookTests
     public void PreBookWindowAndStartingToRead()
     {
         GameFixture.Boot();
-        TapCard("Sample");
+        PressBookAnim _card = TapCard("Sample").GetComponent<PressBookAnim>();
         Transform _root = PreBook.RootGO.transform;
-        Assert.Equal("1/2", _root.ChildTxt("Progress").text);
-        Assert.Equal(GC.ServerM.getBookInfoByID("Sample").PreviewInfo.GetPreviewCover(), _root.ChildImg("Cover").sprite);
+        Assert.Equal(_card.ProgressLabel.text, _root.ChildTxt("Progress").text);
+        Assert.Equal(_card.CoverImg.sprite, _root.ChildImg("Cover").sprite);
         Assert.Equal(LocalizController.instance.GetBookChapterDescription("Sample", 1), _root.ChildTxt("Description").text);
 
         // без ключей новая глава ведёт в магазин ключей
