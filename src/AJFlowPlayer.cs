@@ -79,6 +79,11 @@ public class AJFlowPlayer : MonoBehaviour
                 if (!_instruction.BadParse)
                 {
                     ApplyInstruction(_instruction);
+                    SaveLoadData _save = GameController.instance.DataC.Data;
+                    if (_save.IsActiveChapter && _save.ChapterAnalytics != null)
+                    {
+                        _save.ChapterAnalytics.ChangeCurrency(_instruction.Variable, (_instruction.ActionType == DInstuctionAction.Decrement ? -1 : 1) * _instruction.Value);
+                    }
                 }
             }
         }

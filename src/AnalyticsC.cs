@@ -107,7 +107,7 @@ public class AnalyticsC : MonoBehaviour
     //выбор с премиум-вариантом показан: событие уйдёт, когда игрок выберет (0 - обычный, 1 - за премиум, 2 - купил и выбрал)
     public void RegisterPremiumChoiceAnalyze(string _book_id, string _bin_version, string _root_tech_id, Dictionary<string, int> _currencies)
     {
-        PremiumChoice                           = Chapter(_book_id, _bin_version);
+        PremiumChoice                           = new Dictionary<string, object> { { "book", _book_id }, { "bin_version", _bin_version } };
         PremiumChoice["choice"]                 = _root_tech_id;
         foreach (KeyValuePair<string, int> _cur in _currencies)
         {

@@ -8,9 +8,9 @@ public static class AnimHelper
     //каждая анимация получает p от 0 до 1 на своём отрезке [Start, Start + Duration] игрового времени
     public static IEnumerator PlanAnimCombination(List<RT_UIAnimComb> _anims, Action _on_end)
     {
-        float _time = 0f;
-        int   _left = _anims.Count;
-        bool[] _done = new bool[_anims.Count];
+        float _time     = 0f;
+        int _left       = _anims.Count;
+        bool[] _done    = new bool[_anims.Count];
 
         while (_left > 0)
         {

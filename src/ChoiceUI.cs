@@ -83,8 +83,8 @@ public class ChoiceUIData
             return;
         }
 
-        ChoiceUIEntry _entry = Entries[PressedIndex];
-        PressedIndex = -1;
+        ChoiceUIEntry _entry    = Entries[PressedIndex];
+        PressedIndex            = -1;
         _entry.SetState(ChoiceEntryUIState.Idle);
         _entry.Choose();
     }

@@ -105,7 +105,7 @@ public class DialogChoice
             _pe.EnoughResources      = BookController.CheckChoiceCondition(_pe.PriceCurrency, _price.Value, EChoiceEntryCompareType.MoreOrEqual);
             if (_cond != null)
             {
-                ((ChoiceEntryWithMultiCondition)_pe).CompareResult = _result && _pe.EnoughResources;
+                _pe.EnoughResources = ((ChoiceEntryWithMultiCondition)_pe).CompareResult = _result && _pe.EnoughResources;
             }
             _entry = _pe;
         }

@@ -108,7 +108,11 @@ public class GameController : MonoBehaviour
         global::SoundC.Play(GameSoundE.M_DefaultClick);
         UserStats _stats                = DataC.Data.Stats;
         DevToDev.Analytics.ActiveUser.SetUserData("Gender", _male ? "male" : "female");
-        _stats.AskGenderEventWasSent    = true;
+        if (!_stats.AskGenderEventWasSent)
+        {
+            DevToDev.Analytics.CustomEvent("AskGender", new System.Collections.Generic.Dictionary<string, object> { { "gender", _male ? "male" : "female" } });
+            _stats.AskGenderEventWasSent = true;
+        }
         _stats.PlayerHasChosenGender    = true;
         DataC.Save();
         MenuUI.CloseAskGenderWindow();

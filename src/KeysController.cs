@@ -43,8 +43,8 @@ public class KeysController : MonoBehaviour
         if (_keys - _spent > 0 && _data.IsRecoveringKeysActive)
         {
             //ключи появились (покупка, награда): ждать нечего
-            _data.IsRecoveringKeysActive = false;
-            _changed                = true;
+            _data.IsRecoveringKeysActive    = false;
+            _changed                        = true;
         }
         else if (_keys - _spent <= 0 && !_data.IsRecoveringKeysActive && !TimerRequested)
         {

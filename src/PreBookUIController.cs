@@ -76,10 +76,13 @@ public class PreBookUIController : MonoBehaviour
             return;
         }
 
-        if (!_back_to_story)
+        if (_back_to_story)
         {
-            SoundC.Play(GameSoundE.M_DefaultClick);
+            Load(true);
+            return;
         }
+
+        SoundC.Play(GameSoundE.M_DefaultClick);
 
         AvailableBookInfo _info = GC.ServerM.getBookInfoByID(BookID);
         bool _vip               = ShopInfo.GetVIPSubscriptionState();
@@ -146,7 +149,7 @@ public class PreBookUIController : MonoBehaviour
 
         AvailableBookInfo _info = GC.ServerM.getBookInfoByID(BookID);
         bool _diamonds          = _info.UnlockingForDiamonds;
-        int _price              = _diamonds ? _info.DiamondsForUnlock : 1;
+        int _price              = _diamonds ? (_data.GetSnapshot(ESnapshotType.LastDialogPhrase) == null ? _info.DiamondsForUnlock : 0) : 1;
 
         if ((_diamonds ? (int)GC.DataC.Diamonds : (int)GC.DataC.Keys) < _price)
         {
@@ -160,6 +163,7 @@ public class PreBookUIController : MonoBehaviour
         if (string.IsNullOrEmpty(GC.DataC.Data.Stats.PlayerFirstStory))
         {
             GC.DataC.Data.Stats.PlayerFirstStory = BookID;
+            GC.DataC.Data.IsTutorialActive       = BookID;
         }
 
         //глава после конца предыдущей начнётся с точки входа (BookController.OpenBook)

@@ -56,6 +56,7 @@ public class Purchaser : MonoBehaviour
         {
             StoreProduct _product = AppStore.GetProduct(_item.MarketID);
             ShopInfo.PurchaseComplete(_item, new RevenueData(_item.MarketID, _purchase.TransactionID, _product.Price, _product.Currency), _purchase.Receipt, IsReceiptValid(_purchase.Receipt, _item.MarketID));
+            GameController.instance.BookC.SyncCurrenciesValues();
             GameController.instance.BookC.ResaveSnapshotAfterPurchase();
         }, (string _reason) =>
         {

@@ -30,7 +30,7 @@ public class VIPSubscriptionUIC : MonoBehaviour
             _offer.ChildTxt("OfferTitle").text          = LocalizController.instance.GetGeneralDictString("VIPSubsriptionOfferTitle" + i);
             _offer.ChildTxt("OfferDescription").text    = LocalizController.instance.GetGeneralDictString("VIPSubsriptionOfferDescription" + i);
         }
-        Purchaser _store                = ShopInfo.GetPurchaserComp();
+        Purchaser _store                                = ShopInfo.GetPurchaserComp();
         _root.Find("BuyButton").ChildTxt("Price").text  = Localiz.Price(_store.GetPriceByID(_store.GetItemData(EShopSection.VIP, 0).MarketID));
     }
 

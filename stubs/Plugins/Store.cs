@@ -97,5 +97,11 @@ namespace Billing
         {
             PayNext = true;
         }
+
+        // только для тестов: подписки истекли
+        public static void LapseSubscriptions()
+        {
+            ActiveSubscriptions.Clear();
+        }
     }
 }

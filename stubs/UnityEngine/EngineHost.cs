@@ -477,6 +477,9 @@ namespace UnityEngine
 
         // ---- AddComponent: unset serialized fields are filled as loading a scene would ----
 
+        static Transform Parent(Component host, string name) =>
+            name != "RootGO" && host.GetType().GetField("RootGO")?.GetValue(host) is GameObject root && root != null ? root.transform : host.transform;
+
         static bool IsEngine(Type t) => t.Assembly == typeof(Object).Assembly;
 
         static bool IsProject(Type t)
@@ -517,7 +520,7 @@ namespace UnityEngine
                 var list = new List<FieldInfo>();
                 for (var t = type; IsProject(t); t = t.BaseType)
                     list.AddRange(t.GetFields(Declared).Where(Saved));
-                serialized[type] = fields = list.ToArray();
+                serialized[type] = fields = list.OrderBy(f => f.Name != "RootGO").ToArray();
             }
             foreach (var f in fields)
                 if (f.GetValue(target) == null && Blank(f.FieldType, f.Name, host, depth) is object v)
@@ -549,13 +552,14 @@ namespace UnityEngine
             return null;
         }
 
-        // an object or engine component: a child named after the field; a project component: the scene's one, else added here
+        // an object or engine component: a new child named after the field (a screen's parts under its RootGO, where it has one);
+        // a project component: the scene's one, else added here
         static Object BlankObject(Type t, string name, Component host)
         {
             if (t == typeof(GameObject))
-                return host.transform.Find(name).gameObject;
+                return Parent(host, name).NewChild(name).gameObject;
             if (typeof(Component).IsAssignableFrom(t) && !t.IsAbstract)
-                return IsEngine(t) ? host.transform.Find(name).gameObject.GetOrAdd(t) : FindObjectOfType(t) ?? host.gameObject.GetOrAdd(t);
+                return IsEngine(t) ? Parent(host, name).NewChild(name).gameObject.GetOrAdd(t) : FindObjectOfType(t) ?? host.gameObject.GetOrAdd(t);
             if (!IsEngine(t) || t == typeof(Object) || !Creatable(t) || typeof(Component).IsAssignableFrom(t))
                 return null;
             var blank = (Object)Activator.CreateInstance(t, true);

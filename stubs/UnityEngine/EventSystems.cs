@@ -11,7 +11,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> _call) { calls.Add(_call); }
-        public void RemoveListener(UnityAction<T0> _call) { calls.Remove(_call); }
 
         public void Invoke(T0 _arg)
         {

@@ -58,7 +58,6 @@ namespace UnityEngine
         static readonly System.Random rng = new System.Random();
 
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int RandomRange(int min, int max) => Range(min, max);
     }
 
@@ -72,6 +71,5 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 }

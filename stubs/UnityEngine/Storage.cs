@@ -34,18 +34,7 @@ namespace UnityEngine
         }
 
         public static void SetString(string _key, string _value) { Put(_key, _value); }
-        public static void SetInt(string _key, int _value) { Put(_key, _value); }
-        public static void SetFloat(string _key, float _value) { Put(_key, _value); }
         public static string GetString(string _key, string _default = "") { return Get(_key, JTokenType.String, _default); }
-        public static int GetInt(string _key, int _default = 0) { return Get(_key, JTokenType.Integer, _default); }
-        public static float GetFloat(string _key, float _default = 0f) { return Get(_key, JTokenType.Float, _default); }
-        public static bool HasKey(string _key) { return Data.ContainsKey(_key); }
-
-        public static void DeleteKey(string _key)
-        {
-            Data.Remove(_key);
-            Save();
-        }
 
         public static void DeleteAll()
         {

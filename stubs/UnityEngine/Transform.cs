@@ -38,12 +38,11 @@ namespace UnityEngine
         public Transform parent
         {
             get => parentT;
-            set => SetParent(value, true);
+            set => SetParent(value);
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
-        public void SetParent(Transform newParent, bool worldPositionStays)
+        // as Unity's parent setter: the world position and scale stay
+        void SetParent(Transform newParent)
         {
             if (newParent == parentT)
                 return;
@@ -54,11 +53,8 @@ namespace UnityEngine
                 parentT = newParent;
                 newParent?.children.Add(this);
             });
-            if (worldPositionStays)
-            {
-                position = pos;
-                scale    = newParent == null ? lossy : Div(lossy, newParent.lossyScale);
-            }
+            position = pos;
+            scale    = newParent == null ? lossy : Div(lossy, newParent.lossyScale);
         }
 
         public int childCount => children.Count;
@@ -80,7 +76,7 @@ namespace UnityEngine
             return NewChild(n);
         }
 
-        Transform NewChild(string n)
+        internal Transform NewChild(string n)
         {
             var t = new GameObject(n, new RectTransform(), gameObject.inScene).transform;
             t.parentT = this;
