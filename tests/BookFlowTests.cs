@@ -128,6 +128,28 @@ public class BookFlowTests
     }
 
     [Fact]
+    public void IntroAsksTheNameThenTheLook()
+    {
+        GameFixture.Boot();
+        GC.MenuUI.PreBookUI.Open("Sample", false);
+        GC.MenuUI.PreBookUI.ContinueHandler(false);
+        Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow && Windows.Find("TypeYourName").gameObject.activeSelf, 3000), "the book did not open");
+
+        UI.AcceptNameHandler();
+        Assert.Equal("Алиса", Book.GetBookLoadData().PlayerName);
+        Assert.True(Windows.Find("ChooseYourLook").gameObject.activeSelf);
+        Assert.Equal(Localiz.G("InBookChooseHairTitle"), Windows.Find("ChooseYourLook").Find("TextBlock").ChildTxt("Text").text);
+
+        UI.ChooseLookWithN(2);
+        UI.AcceptChoosingLook();
+        Assert.False(Windows.Find("ChooseYourLook").gameObject.activeSelf);
+        Assert.True(EngineHost.RunUntil(() => Book.DFCountFromChapterStart > 0, 300));
+        Assert.Equal(2, Book.GetBookLoadData().PlayerHairChoice);
+        Assert.Equal("c1_f1", Current);
+        GameFixture.NoErrors();
+    }
+
+    [Fact]
     public void ReadingAChapter()
     {
         OpenSample();
