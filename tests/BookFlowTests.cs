@@ -1,3 +1,6 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -60,6 +63,11 @@ public class BookFlowTests
     static void OpenSample(bool _reader = false)
     {
         GameFixture.Boot();
+        ReadSample(_reader);
+    }
+
+    static void ReadSample(bool _reader = false)
+    {
         GC.Reader.SwitchedOn = _reader;
         GC.MenuUI.PreBookUI.Open("Sample", false);
         GC.MenuUI.PreBookUI.ContinueHandler(false);
@@ -317,6 +325,51 @@ public class BookFlowTests
         Assert.False(EndWindow.Find("ContinueButtonRight").gameObject.activeSelf);
         Assert.True(Book.GetBookLoadData().Finished);
         GameFixture.NoErrors();
+    }
+
+    // последняя открытая бесплатному игроку глава (каталог, где бесплатно открыта одна): вместо продолжения - VIP и таймер еженедельного выхода
+    [Fact]
+    public void LastOpenChapterOffersVipAndTheWeeklyTimer()
+    {
+        string _content = Path.Combine(GameFixture.NewDataFolder(), "content");
+        foreach (string _file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*", SearchOption.AllDirectories))
+        {
+            string _to = Path.Combine(_content, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "content"), _file));
+            Directory.CreateDirectory(Path.GetDirectoryName(_to));
+            File.Copy(_file, _to);
+        }
+        string _stories = Path.Combine(_content, "release", "stories.json");
+        JObject _catalogue = JObject.Parse(File.ReadAllText(_stories));
+        JToken _public = _catalogue["Books"].First(_b => (string)_b["UniqueID"] == "Sample")["Profiles"]["Public"];
+        _public["OpenChapters"] = 1;
+        _public["ReleaseDay"] = 4;
+        File.WriteAllText(_stories, _catalogue.ToString());
+
+        WebApplication _server = BookServerApp.Start("http://127.0.0.1:0", _content);
+        try
+        {
+            HttpClient.DefaultProxy = new WebProxy(_server.Urls.First());
+            GameFixture.Start();
+            Assert.True(EngineHost.RunUntil(() => !GC.MenuUI.GameLoadingUI.isOpened(), 900));
+            ReadSample();
+
+            EngineHost.KeyUp(KeyCode.R);
+            EngineHost.RunFrames(2);
+            Assert.True(EndWindow.gameObject.activeSelf);
+            Assert.False(EndWindow.Find("ContinueButtonRight").gameObject.activeSelf);
+            Assert.True(EndWindow.Find("BecomeVIPButtonRight").gameObject.activeSelf);
+            Assert.StartsWith("Следующий эпизод откроется через ", EndWindow.Find("TimerBlock").ChildTxt("Text").text);
+
+            UI.BecomeVIPButtonHandler();
+            Assert.True(GC.MenuUI.VIPUI.isOpened());
+            Assert.Equal(EVIPWindowReferer.EndChapterWindow, GC.MenuUI.VIPUI.Referer);
+            GameFixture.NoErrors();
+        }
+        finally
+        {
+            _server.StopAsync().Wait();
+            GameFixture.ServerUp();
+        }
     }
 
     [Fact]

@@ -47,6 +47,10 @@ public class PreBookTests
     {
         PreBook.ContinueHandler(false);
         Assert.True(Menu.SponsorUI.isOpened(), "no sponsor screen for a free player");
+        EngineHost.RunSeconds(4.8f);
+        Assert.True(Menu.SponsorUI.isOpened() && GC.AdControl.CheckRewardedVideo(), "the countdown is shorter than 5 s");
+        EngineHost.RunSeconds(0.4f);
+        Assert.False(GC.AdControl.CheckRewardedVideo(), "no video after the countdown");
         Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow, 3000), "the book did not open");
         Assert.False(Menu.SponsorUI.isOpened() || Menu.isLoadingScreenOpened());
         Assert.False(Menu.MainScreen.activeSelf || PreBook.isOpened());
@@ -129,6 +133,23 @@ public class PreBookTests
         Read();
         Assert.True(EngineHost.RunUntil(() => Book.FlowPlayer.GetCurrentObjectId() == _phrase, 300));
         Assert.Equal(_keys, (int)GC.DataC.Keys);
+
+        // магазин, открытый из истории: после его закрытия - обратно в книгу, на ту же фразу
+        Book.OpenShop(false);
+        Assert.True(EngineHost.RunUntil(() => Menu.ShopUI.isOpened(), 300));
+        Assert.False(Book.IsOpeningRightNow);
+        Menu.CloseShopScreen();
+        Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow, 300), "no way back into the story");
+        Assert.Equal(_phrase, Book.FlowPlayer.GetCurrentObjectId());
+
+        // "заново" в окне книги: прогресс книги стёрт, окно снова предлагает читать
+        EngineHost.Tap(Book.GetBookUIC().RootTF.Find("TopAndCharacter").Find("Root").Find("TopBlock").Find("HomeButton").gameObject);
+        EngineHost.RunFrames(2);
+        TapCard("Sample");
+        PreBook.RestartHandler();
+        Assert.True(PreBook.isOpened());
+        Assert.Null(GC.DataC.GetBookData("Sample").GetSnapshot(ESnapshotType.LastDialogPhrase));
+        Assert.Equal("Читать", PreBook.RootGO.transform.Find("ReadButton").ChildTxt("Text").text);
         GameFixture.NoErrors();
     }
 }
