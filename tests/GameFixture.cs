@@ -10,6 +10,15 @@ using Xunit;
 public static class GameFixture
 {
     static WebApplication server;
+    static readonly string DataRoot = Path.Combine(Path.GetTempPath(), "program-tests");
+
+    static GameFixture()
+    {
+        if (Directory.Exists(DataRoot))
+        {
+            Directory.Delete(DataRoot, true);
+        }
+    }
 
     public static string ServerUp()
     {
@@ -30,7 +39,7 @@ public static class GameFixture
 
     public static string NewDataFolder()
     {
-        string _dir = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+        string _dir = Path.Combine(DataRoot, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(_dir);
         return _dir;
     }

@@ -5,7 +5,7 @@ namespace RewardedAds
 {
     public static class RewardedVideo
     {
-        public const float VIDEO_SECONDS = 2f;
+        const float VIDEO_SECONDS = 2f;
 
         static bool Initialized;
         static Action<bool> OnClosed;

@@ -20,8 +20,6 @@ namespace CodeStage.AntiCheat.ObscuredTypes
         public static implicit operator int(ObscuredInt _o) { return _o.hidden ^ _o.key; }
 
         // бинарные +, -, сравнения идут через неявное приведение к int
-        public static ObscuredInt operator ++(ObscuredInt _o) { return (int)_o + 1; }
-        public static ObscuredInt operator --(ObscuredInt _o) { return (int)_o - 1; }
 
         public bool Equals(ObscuredInt _other) { return (int)this == (int)_other; }
         public override bool Equals(object _obj) { return _obj is ObscuredInt _o ? Equals(_o) : _obj is int _i && _i == (int)this; }

@@ -49,6 +49,7 @@ namespace Billing
         // true, когда магазин знает все запрошенные товары
         public static bool Initialize(IEnumerable<string> _ids)
         {
+            PayNext = false;
             foreach (string _id in _ids)
             {
                 if (GetProduct(_id) == null)

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         Dictionary<string, byte[]> entries = new Dictionary<string, byte[]>();
 
-        public static AssetBundle LoadFromMemory(byte[] _binary)
+        internal static AssetBundle LoadFromMemory(byte[] _binary)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace UnityEngine
 
     public class TextAsset : Object
     {
-        public TextAsset(string _text)
+        internal TextAsset(string _text)
         {
             text = _text;
         }

@@ -55,7 +55,6 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T), null);
 
         // _fill runs before Awake and OnEnable (Resources.Load fills the object from its data)
         internal static ScriptableObject CreateInstance(Type type, Action<object> fill)

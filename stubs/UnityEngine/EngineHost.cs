@@ -86,7 +86,7 @@ namespace UnityEngine
             _loader();
         }
 
-        public static void Frame()
+        static void Frame()
         {
             WWW.WaitForPending(Time.deltaTime);
             frameCount++;
@@ -105,10 +105,10 @@ namespace UnityEngine
                 if (b.started && Live(b))
                     Message(b, "Update");
             Resume(false);
-            Resume(true);
             foreach (var o in pendingDestroy.ToArray())
                 DestroyNow(o);
             pendingDestroy.Clear();
+            Resume(true);
             Sweep();
             keysUp.Clear();
             mouseUp = false;
@@ -428,7 +428,7 @@ namespace UnityEngine
             {
                 var list = new List<FieldInfo>();
                 for (var t = type; IsProject(t); t = t.BaseType)
-                    list.AddRange(t.GetFields(Declared).Where(f => !Saved(f) || typeof(Delegate).IsAssignableFrom(f.FieldType)));
+                    list.AddRange(t.GetFields(Declared).Where(f => !Saved(f) || typeof(Delegate).IsAssignableFrom(f.FieldType) || !(JsonUtility.UnityRules.Storable(f.FieldType) || typeof(Object).IsAssignableFrom(Element(f.FieldType)))));
                 unsaved[type] = fields = list.ToArray();
             }
             if (fields.Length == 0)
@@ -437,6 +437,8 @@ namespace UnityEngine
             foreach (var f in fields)
                 f.SetValue(k, f.GetValue(fresh));
         }
+
+        static Type Element(Type t) => t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : t;
 
         static bool Saved(FieldInfo f) => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute));
 

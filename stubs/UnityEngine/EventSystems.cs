@@ -63,6 +63,11 @@ namespace UnityEngine.EventSystems
     {
         internal static void Tap(GameObject _go)
         {
+            if (!_go.activeInHierarchy)
+            {
+                EngineHost.Report(new InvalidOperationException("a tap on the hidden object '" + _go.name + "'"));
+                return;
+            }
             var _data = new PointerEventData();
             Send<IPointerDownHandler>(_go, _h => _h.OnPointerDown(_data));
             Send<IPointerUpHandler>(_go, _h => _h.OnPointerUp(_data));

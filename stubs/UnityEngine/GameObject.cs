@@ -61,7 +61,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
                 return type == typeof(RectTransform) ? transform.ToRect() : transform;

@@ -51,7 +51,7 @@ namespace UnityEngine
     public static class JsonUtility
     {
         // Unity's rules: public or [SerializeField] instance fields (no properties, readonly or [NonSerialized]) of serializable types
-        class UnityRules : DefaultContractResolver
+        internal class UnityRules : DefaultContractResolver
         {
             protected override List<MemberInfo> GetSerializableMembers(Type _type)
             {
@@ -77,7 +77,7 @@ namespace UnityEngine
                 return _p;
             }
 
-            static bool Storable(Type _t)
+            internal static bool Storable(Type _t)
             {
                 if (_t.IsArray)
                     return _t.GetArrayRank() == 1 && Storable(_t.GetElementType());
@@ -103,7 +103,7 @@ namespace UnityEngine
             return (T)FromJson(_json, typeof(T));
         }
 
-        public static object FromJson(string _json, Type _type)
+        static object FromJson(string _json, Type _type)
         {
             if (string.IsNullOrEmpty(_json))
                 return null;

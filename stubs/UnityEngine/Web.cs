@@ -84,7 +84,9 @@ namespace UnityEngine
                 else if (_cache_file != null)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(_cache_file));
-                    File.WriteAllBytes(_cache_file, data);
+                    string _part = _cache_file + "." + Guid.NewGuid().ToString("N");
+                    File.WriteAllBytes(_part, data);
+                    File.Move(_part, _cache_file, true);
                 }
             }
             catch (Exception _e)
