@@ -1,4 +1,3 @@
-using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -179,6 +178,8 @@ public class BookFlowTests
 
         ReadTo("c1_f4");
         Assert.Equal(5, Var("Currency.Gold"));
+        Transform _top = UI.RootTF.Find("TopAndCharacter").Find("Root").Find("TopBlock");
+        Assert.Contains(Enumerable.Range(0, _top.childCount).Select(_top.GetChild), _c => _c.name == "IncreaseResources(Clone)" && _c.ChildTxt("Value").text == "+5");
         Assert.Equal(1, Var("Remember.MetAnna"));
         Assert.True(UI.RootTF.Find("TopAndCharacter").Find("Root").Find("TopBlock").Find("WarningBlock").gameObject.activeSelf);
 
@@ -259,6 +260,8 @@ public class BookFlowTests
         Choose(1);
         Assert.Equal("c1_f10", Current);
         Assert.Equal(8, (int)GC.DataC.Diamonds);
+        Assert.Equal(2, GC.DataC.Data.ChapterAnalytics.SpentCurrencies["Currency.Premium"]);
+        Assert.Equal(1, DevToDev.Analytics.Recorded.Last(_c => _c.Name == "PremiumChoice").Data["type"]);
 
         // выбор с таймером: через 10 секунд случайный вариант
         ReadTo("c1_f13");
@@ -294,6 +297,13 @@ public class BookFlowTests
         Assert.True(EndWindow.Find("ContinueButtonRight").gameObject.activeSelf);
         Assert.Equal(_diamonds + 1, (int)GC.DataC.Diamonds);
         Assert.Equal(2, Book.GetCurrentChapterN());
+
+        // без ключей - окно покупки ключа
+        GC.DataC.SetCurrencies(GC.DataC.Diamonds, 0);
+        EngineHost.Tap(EndWindow.Find("ContinueButtonRight").Find("Button").gameObject);
+        Assert.True(EngineHost.RunUntil(() => Windows.Find("BuyResWindow").gameObject.activeSelf, 300), "no buy window without keys");
+        UI.HideBuyPremiumWindow();
+        GC.DataC.SetCurrencies(GC.DataC.Diamonds, _keys);
 
         // следующая глава: ключ, спонсорский экран, бандл второй главы
         EngineHost.Tap(EndWindow.Find("ContinueButtonRight").Find("Button").gameObject);
@@ -331,24 +341,17 @@ public class BookFlowTests
     [Fact]
     public void LastOpenChapterOffersVipAndTheWeeklyTimer()
     {
-        string _content = Path.Combine(GameFixture.NewDataFolder(), "content");
-        foreach (string _file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "content"), "*", SearchOption.AllDirectories))
+        WebApplication _server = GameFixture.ServerWith(_content =>
         {
-            string _to = Path.Combine(_content, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "content"), _file));
-            Directory.CreateDirectory(Path.GetDirectoryName(_to));
-            File.Copy(_file, _to);
-        }
-        string _stories = Path.Combine(_content, "release", "stories.json");
-        JObject _catalogue = JObject.Parse(File.ReadAllText(_stories));
-        JToken _public = _catalogue["Books"].First(_b => (string)_b["UniqueID"] == "Sample")["Profiles"]["Public"];
-        _public["OpenChapters"] = 1;
-        _public["ReleaseDay"] = 4;
-        File.WriteAllText(_stories, _catalogue.ToString());
-
-        WebApplication _server = BookServerApp.Start("http://127.0.0.1:0", _content);
+            string _stories = Path.Combine(_content, "release", "stories.json");
+            JObject _catalogue = JObject.Parse(File.ReadAllText(_stories));
+            JToken _public = _catalogue["Books"].First(_b => (string)_b["UniqueID"] == "Sample")["Profiles"]["Public"];
+            _public["OpenChapters"] = 1;
+            _public["ReleaseDay"] = 4;
+            File.WriteAllText(_stories, _catalogue.ToString());
+        });
         try
         {
-            HttpClient.DefaultProxy = new WebProxy(_server.Urls.First());
             GameFixture.Start();
             Assert.True(EngineHost.RunUntil(() => !GC.MenuUI.GameLoadingUI.isOpened(), 900));
             ReadSample();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -73,7 +74,9 @@ public class BootTests
         Assert.Equal("10", _ui.CurrenciesValue[1].text);
         Assert.Equal("free", _ui.TopBlockGO.transform.Find("Root").Find("AccountTypeButton").gameObject.GetComponent<Image>().sprite.name);
         Assert.StartsWith("Привет!", GenderText(_gc));
-        Assert.Equal(2, _gc.DataC.Data.ABTestsData.Count);
+        Assert.Equal(2, new SaveLoadSystem().Data.ABTestsData.Count);
+        Assert.Equal(0.95f, _ui.GameLoadingUI.FillLineImg.fillAmount);
+        Assert.Equal("Загрузка... 95%", _ui.GameLoadingUI.ProgressLabel.text);
 
         // the catalogue fetched again: the rows are built anew
         _gc.UpdateJSONInfo();
@@ -101,6 +104,14 @@ public class BootTests
         Assert.True(EngineHost.RunUntil(() => _text.text != "Проверяем соединение...", 300));
         Assert.True(_window.activeSelf);
         Assert.StartsWith("Не удалось связаться", _text.text);
+
+        // the catalogue is there but a preview bundle is not: the window stays too
+        WebApplication _broken = GameFixture.ServerWith(_content => Directory.Delete(Path.Combine(_content, "android", "release", "oldmanor_preview_v1"), true));
+        _text.text = string.Empty;
+        _ui.TryInternetAgainHandler();
+        Assert.True(EngineHost.RunUntil(() => _text.text.StartsWith("Не удалось связаться"), 300));
+        Assert.True(_window.activeSelf && _ui.GameLoadingUI.isOpened());
+        _broken.StopAsync().Wait();
 
         GameFixture.ServerUp();
         _ui.TryInternetAgainHandler();

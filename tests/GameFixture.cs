@@ -31,6 +31,23 @@ public static class GameFixture
         return _address;
     }
 
+    // A second server stand-in on a copy of the content that _edit changes; the proxy setting points at it until ServerUp().
+    public static WebApplication ServerWith(Action<string> _edit)
+    {
+        string _source = Path.Combine(AppContext.BaseDirectory, "content");
+        string _content = Path.Combine(NewDataFolder(), "content");
+        foreach (string _file in Directory.GetFiles(_source, "*", SearchOption.AllDirectories))
+        {
+            string _to = Path.Combine(_content, Path.GetRelativePath(_source, _file));
+            Directory.CreateDirectory(Path.GetDirectoryName(_to));
+            File.Copy(_file, _to);
+        }
+        _edit(_content);
+        WebApplication _server = BookServerApp.Start("http://127.0.0.1:0", _content);
+        HttpClient.DefaultProxy = new WebProxy(_server.Urls.First());
+        return _server;
+    }
+
     // Nothing listens on the discard port: every request fails as with no connection.
     public static void ServerDown()
     {
