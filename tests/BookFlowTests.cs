@@ -391,5 +391,8 @@ public class BookFlowTests
         Assert.Equal(1, Book.GetCurrentChapterN());
         Assert.False(EndWindow.gameObject.activeSelf);
         Assert.Equal(10, (int)GC.DataC.Diamonds);
+
+        // сохранение осталось на первой фразе
+        Assert.Equal("c1_f1", new SaveLoadSystem().GetBookData("Sample").GetSnapshot(ESnapshotType.LastDialogPhrase).EntryObjectID);
     }
 }

@@ -127,7 +127,11 @@ public class SettingsTests
         Assert.Equal("", AskText);
         GC.AskGenderAnswerHandler(true);
 
-        OpenBook(Escape);
+        OpenBook(() =>
+        {
+            Escape(); // locked by the loading screen
+            Assert.True(UI.PreBookUI.isOpened());
+        });
         Assert.Equal("", AskText);
 
         UI.OpenSettingsScreen();

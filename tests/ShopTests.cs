@@ -226,6 +226,13 @@ public class ShopTests
         EngineHost.RunSeconds(2f);
         Assert.Equal(1, Keys);
         Assert.False(GC.DataC.Data.KeysData.IsRecoveringKeysActive);
+
+        // ключи куплены во время ожидания: ждать нечего
+        GC.DataC.ChangeCurrencies(0, -1, true);
+        Assert.True(EngineHost.RunUntil(() => GC.DataC.Data.KeysData.IsRecoveringKeysActive, 300));
+        GC.DataC.ChangeCurrencies(0, 2, true);
+        Assert.True(EngineHost.RunUntil(() => !GC.DataC.Data.KeysData.IsRecoveringKeysActive, 100), "the waiting went on");
+        Assert.Equal(2, Keys);
         GameFixture.NoErrors();
     }
 
