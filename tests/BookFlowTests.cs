@@ -61,6 +61,7 @@ public class BookFlowTests
     // запуск игры, окно книги, "Читать" (ключ, спонсорский экран, скачивание), ввод имени (пустое - имя по умолчанию), причёска, первый фрагмент
     static void OpenSample(bool _reader = false)
     {
+        DevToDev.Analytics.Recorded.Clear();
         GameFixture.Boot();
         ReadSample(_reader);
     }
@@ -171,6 +172,7 @@ public class BookFlowTests
         Assert.Equal("Алиса", _main.Find("CharacterNameBlock").ChildTxt("Name").text);
         Assert.Equal("Какой чудесный день! Меня зовут Алиса.", _main.Find("TextBlock").ChildTxt("Text").text);
         Assert.Equal(new[] { "Main_Base", "Main_Hair1", "Main_Emotions_Happy", "Main_0" }, Layers("MainHeroRolBlock"));
+        Assert.Equal(1, DevToDev.Analytics.Recorded.Last(_c => _c.Name == "TutorialStep").Data["step"]);
 
         ReadTo("c1_f3");
         Assert.Equal("Анна", Dialog.Find("SecondRoleBlock").Find("CharacterNameBlock").ChildTxt("Name").text);
