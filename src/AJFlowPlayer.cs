@@ -80,7 +80,7 @@ public class AJFlowPlayer : MonoBehaviour
                 {
                     ApplyInstruction(_instruction);
                     SaveLoadData _save = GameController.instance.DataC.Data;
-                    if (_save.IsActiveChapter && _save.ChapterAnalytics != null)
+                    if (_instruction.Variable.StartsWith("Currency.") && _instruction.ActionType != DInstuctionAction.Equal && _save.IsActiveChapter && _save.ChapterAnalytics != null)
                     {
                         _save.ChapterAnalytics.ChangeCurrency(_instruction.Variable, (_instruction.ActionType == DInstuctionAction.Decrement ? -1 : 1) * _instruction.Value);
                     }

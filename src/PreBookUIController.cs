@@ -47,8 +47,7 @@ public class PreBookUIController : MonoBehaviour
     //глава, на которой игрок (с 1), как BookController.GetActualChapterN, но не трогая данные открытой книги
     int ChapterN()
     {
-        StorySnapshot _snapshot = GC.DataC.GetBookData(BookID).GetSnapshot(ESnapshotType.LastDialogPhrase);
-        return _snapshot == null ? 1 : _snapshot.CurrentChapterIndex + 1;
+        return GC.DataC.GetCurrentChapterInBook(BookID) + 1;
     }
 
     public void Close()
@@ -71,11 +70,6 @@ public class PreBookUIController : MonoBehaviour
     //кнопка "Читать"/"Продолжить" (false); true - возврат в книгу после магазина, открытого из истории: без спонсорского экрана
     public void ContinueHandler(bool _back_to_story)
     {
-        if (string.IsNullOrEmpty(BookID))
-        {
-            return;
-        }
-
         if (_back_to_story)
         {
             Load(true);
@@ -98,13 +92,13 @@ public class PreBookUIController : MonoBehaviour
             return;
         }
 
-        Read(GC.DataC.GetBookData(BookID).WasCurrentChapterPaid, !_back_to_story);
+        Read(GC.DataC.GetBookData(BookID).WasCurrentChapterPaid);
     }
 
     //из окна конца главы (UIBookInfo.LoadNextChapter), после Open(id, true)
     public void LoadNextChapter(bool _continue)
     {
-        Read(_continue, true);
+        Read(_continue);
     }
 
     public void RestartHandler()
@@ -121,14 +115,14 @@ public class PreBookUIController : MonoBehaviour
         Reload();
     }
 
-    void Read(bool _continue, bool _with_sponsor)
+    void Read(bool _continue)
     {
         if (!_continue && !PayForChapter())
         {
             return;
         }
 
-        if (_with_sponsor && !ShopInfo.GetVIPSubscriptionState())
+        if (!ShopInfo.GetVIPSubscriptionState())
         {
             GC.MenuUI.SponsorUI.Launch(() => { Load(_continue); });
         }
@@ -179,7 +173,6 @@ public class PreBookUIController : MonoBehaviour
         int _ch_n                = GC.BookC.GetActualChapterN(_id);
         MenuUIController _mui    = GC.MenuUI;
         BundlesController _bc    = BundlesController.instance;
-        bool _failed             = false;
 
         Action _open = () =>
         {
@@ -197,12 +190,6 @@ public class PreBookUIController : MonoBehaviour
 
         Action<string> _error = (string _err) =>
         {
-            if (_failed)
-            {
-                return;
-            }
-            _failed = true;
-
             GC.BookC.ClearLastBook(); //в следующий раз книга загрузится заново
             _mui.SetEndLoadingFunc(null);
             _mui.HideLoadingScreen();

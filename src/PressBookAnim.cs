@@ -1,10 +1,8 @@
-using System;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-//карточка книги в главном меню: нажатие масштабом и открытие по клику (выключенная карточка не реагирует)
-public class PressBookAnim : ButtonScaleStates, IPointerClickHandler
+//карточка книги в главном меню: нажатие и открытие по клику, как у ShopItemStates (выключенная карточка не реагирует)
+public class PressBookAnim : ShopItemStates
 {
     public RectTransform UpdatesWeeklyBlockTF,
                          FinishMarkBlockTF,
@@ -16,19 +14,4 @@ public class PressBookAnim : ButtonScaleStates, IPointerClickHandler
                          UpdWeeklyLabel;
     public Image         CoverImg,
                          BorderImg;
-
-    private Action OpenHandler;
-
-    public void SetOpenHandler(Action _handler)
-    {
-        OpenHandler = _handler;
-    }
-
-    public void OnPointerClick(PointerEventData eventData)
-    {
-        if (OpenHandler != null)
-        {
-            OpenHandler();
-        }
-    }
 }

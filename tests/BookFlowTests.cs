@@ -61,7 +61,6 @@ public class BookFlowTests
     // запуск игры, окно книги, "Читать" (ключ, спонсорский экран, скачивание), ввод имени (пустое - имя по умолчанию), причёска, первый фрагмент
     static void OpenSample(bool _reader = false)
     {
-        DevToDev.Analytics.Recorded.Clear();
         GameFixture.Boot();
         ReadSample(_reader);
     }
@@ -69,12 +68,7 @@ public class BookFlowTests
     static void ReadSample(bool _reader = false)
     {
         GC.Reader.SwitchedOn = _reader;
-        GC.MenuUI.PreBookUI.Open("Sample", false);
-        GC.MenuUI.PreBookUI.ContinueHandler(false);
-        Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow && Windows.Find("TypeYourName").gameObject.activeSelf, 3000), "the book did not open");
-        UI.AcceptNameHandler();
-        UI.AcceptChoosingLook();
-        Assert.True(EngineHost.RunUntil(() => Book.DFCountFromChapterStart > 0, 300));
+        GameFixture.OpenSample();
         GameFixture.NoErrors();
     }
 
@@ -139,9 +133,7 @@ public class BookFlowTests
     public void IntroAsksTheNameThenTheLook()
     {
         GameFixture.Boot();
-        GC.MenuUI.PreBookUI.Open("Sample", false);
-        GC.MenuUI.PreBookUI.ContinueHandler(false);
-        Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow && Windows.Find("TypeYourName").gameObject.activeSelf, 3000), "the book did not open");
+        GameFixture.OpenSampleToIntro();
 
         UI.AcceptNameHandler();
         Assert.Equal("Алиса", Book.GetBookLoadData().PlayerName);
@@ -372,7 +364,7 @@ public class BookFlowTests
         }
         finally
         {
-            _server.StopAsync().Wait();
+            GameFixture.Stop(_server);
             GameFixture.ServerUp();
         }
     }

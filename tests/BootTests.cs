@@ -35,7 +35,7 @@ public class BootTests
     }
 
     // scene objects start active here: a window counts as opened once its text is set
-    static string GenderText(GameController _gc) => _gc.MenuUI.AskGenderWindow.Find("Text").gameObject.GetComponent<Text>().text;
+    static string GenderText(GameController _gc) => _gc.MenuUI.AskGenderWindow.ChildTxt("Text").text;
 
     static bool Active(Component _c) => _c.gameObject.activeInHierarchy;
 
@@ -63,7 +63,7 @@ public class BootTests
         Assert.Equal("ЕЖЕНЕДЕЛЬНО", _weekly.UpdWeeklyLabel.text);
         Assert.True(Active(_weekly.LockRegularBlockTF));
         Assert.False(Active(_weekly.LockVIPBlockTF));
-        Assert.Matches(@"^\d+ (д|ч|мин)\.", _weekly.LockRegularBlockTF.Find("Text").gameObject.GetComponent<Text>().text);
+        Assert.Matches(@"^\d+ (д|ч|мин)\.", _weekly.LockRegularBlockTF.ChildTxt("Text").text);
 
         Assert.False(_soon.enabled);
         Assert.False(Active(_soon.CoverImg));
@@ -91,12 +91,12 @@ public class BootTests
         GameFixture.Start();
         MenuUIController _ui = GameController.instance.MenuUI;
         GameObject _window = _ui.NetworkErrorWindow.gameObject;
-        Text _text = _ui.NetworkErrorWindow.Find("Text").gameObject.GetComponent<Text>();
+        Text _text = _ui.NetworkErrorWindow.ChildTxt("Text");
 
         Text _title = _ui.NetworkErrorWindow.Find("Title").gameObject.GetComponent<Text>();
         Assert.True(EngineHost.RunUntil(() => _title.text == "Нет соединения", 300));
         Assert.True(_window.activeSelf);
-        Assert.Equal("Повторить", _ui.NetworkErrorWindow.Find("Button").Find("Text").gameObject.GetComponent<Text>().text);
+        Assert.Equal("Повторить", _ui.NetworkErrorWindow.Find("Button").ChildTxt("Text").text);
         Assert.True(_ui.GameLoadingUI.isOpened());
 
         // still no server: the window stays with its text
@@ -111,7 +111,7 @@ public class BootTests
         _ui.TryInternetAgainHandler();
         Assert.True(EngineHost.RunUntil(() => _text.text.StartsWith("Не удалось связаться"), 300));
         Assert.True(_window.activeSelf && _ui.GameLoadingUI.isOpened());
-        _broken.StopAsync().Wait();
+        GameFixture.Stop(_broken);
 
         GameFixture.ServerUp();
         _ui.TryInternetAgainHandler();
@@ -175,7 +175,7 @@ public class BootTests
         EngineHost.Tap(Cards(_rows[2])[1].gameObject);
         Assert.False(_ui.PreBookUI.isOpened());
         Assert.True(_ui.InformationWindowRoot.gameObject.activeSelf);
-        Assert.Contains("обновите игру", _ui.InformationWindowRoot.Find("Text").gameObject.GetComponent<Text>().text);
+        Assert.Contains("обновите игру", _ui.InformationWindowRoot.ChildTxt("Text").text);
 
         // the placeholder card does nothing
         _ui.CloseInformationWindowByBigButton();

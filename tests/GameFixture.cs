@@ -48,6 +48,11 @@ public static class GameFixture
         return _server;
     }
 
+    public static void Stop(WebApplication _server)
+    {
+        _server.StopAsync().Wait();
+    }
+
     // Nothing listens on the discard port: every request fails as with no connection.
     public static void ServerDown()
     {
@@ -66,6 +71,7 @@ public static class GameFixture
     {
         Environment.SetEnvironmentVariable("PROGRAM_DATA_DIR", _data_folder ?? NewDataFolder());
         EngineHost.Reset();
+        DevToDev.Analytics.Recorded.Clear();
         EngineHost.LoadScene(() => new GameObject("GameController").AddComponent<GameController>());
     }
 
@@ -77,6 +83,30 @@ public static class GameFixture
         Assert.True(EngineHost.RunUntil(() => !GameController.instance.MenuUI.GameLoadingUI.isOpened(), 900), "the game did not boot");
         NoErrors();
         return GameController.instance;
+    }
+
+    // "Читать" в окне книги Sample (спонсорский экран, скачивание) до окна ввода имени; _while_loading - пока идёт загрузка
+    public static UIBookInfo OpenSampleToIntro(Action _while_loading = null)
+    {
+        GameController _gc = GameController.instance;
+        _gc.MenuUI.PreBookUI.Open("Sample", false);
+        _gc.MenuUI.PreBookUI.ContinueHandler(false);
+        if (_while_loading != null)
+        {
+            Assert.True(EngineHost.RunUntil(() => _gc.MenuUI.isLoadingScreenOpened(), 600));
+            _while_loading();
+        }
+        Assert.True(EngineHost.RunUntil(() => _gc.BookC.IsOpeningRightNow && _gc.BookC.GetBookUIC().RootTF.Find("TextAndChoices").Find("WindowsAndNotifications").Find("TypeYourName").gameObject.activeSelf, 3000), "the book did not open");
+        return _gc.BookC.GetBookUIC();
+    }
+
+    // то же, затем вступление: имя по умолчанию, причёска, первый фрагмент главы
+    public static void OpenSample(Action _while_loading = null)
+    {
+        UIBookInfo _ui = OpenSampleToIntro(_while_loading);
+        _ui.AcceptNameHandler();
+        _ui.AcceptChoosingLook();
+        Assert.True(EngineHost.RunUntil(() => GameController.instance.BookC.DFCountFromChapterStart > 0, 300));
     }
 
     public static void NoErrors()

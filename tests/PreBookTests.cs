@@ -31,16 +31,14 @@ public class PreBookTests
         return _cards;
     }
 
-    static GameObject TapCard(string _id)
+    // первая карточка первого жанра - книга Sample
+    static GameObject TapSample()
     {
-        string _name = LocalizController.instance.GetBookName(_id);
-        for (int _row = 1; ; _row++)
-            foreach (GameObject _card in Cards(_row))
-            {
-                EngineHost.Tap(_card);
-                if (PreBook.isOpened() && PreBookName == _name)
-                    return _card;
-            }
+        GameObject _card = Cards(1)[0];
+        EngineHost.Tap(_card);
+        Assert.True(PreBook.isOpened());
+        Assert.Equal(LocalizController.instance.GetBookName("Sample"), PreBookName);
+        return _card;
     }
 
     static void Read()
@@ -60,7 +58,7 @@ public class PreBookTests
     public void PreBookWindowAndStartingToRead()
     {
         GameFixture.Boot();
-        PressBookAnim _card = TapCard("Sample").GetComponent<PressBookAnim>();
+        PressBookAnim _card = TapSample().GetComponent<PressBookAnim>();
         Transform _root = PreBook.RootGO.transform;
         Assert.Equal(_card.ProgressLabel.text, _root.ChildTxt("Progress").text);
         Assert.Equal(_card.CoverImg.sprite, _root.ChildImg("Cover").sprite);
@@ -101,7 +99,7 @@ public class PreBookTests
     {
         string _folder = GameFixture.NewDataFolder();
         GameFixture.Boot(_folder);
-        TapCard("Sample");
+        TapSample();
         Read();
         UIBookInfo _ui = Book.GetBookUIC();
         _ui.AcceptNameHandler();
@@ -128,7 +126,7 @@ public class PreBookTests
         // новый запуск игры: книга продолжается с последней фразы, ключ не тратится
         GameFixture.Boot(_folder);
         int _keys = GC.DataC.Keys;
-        TapCard("Sample");
+        TapSample();
         Assert.Equal("Продолжить", PreBook.RootGO.transform.Find("ReadButton").ChildTxt("Text").text);
         Read();
         Assert.True(EngineHost.RunUntil(() => Book.FlowPlayer.GetCurrentObjectId() == _phrase, 300));
@@ -145,7 +143,7 @@ public class PreBookTests
         // "заново" в окне книги: прогресс книги стёрт, окно снова предлагает читать
         EngineHost.Tap(Book.GetBookUIC().RootTF.Find("TopAndCharacter").Find("Root").Find("TopBlock").Find("HomeButton").gameObject);
         EngineHost.RunFrames(2);
-        TapCard("Sample");
+        TapSample();
         PreBook.RestartHandler();
         Assert.True(PreBook.isOpened());
         Assert.Null(GC.DataC.GetBookData("Sample").GetSnapshot(ESnapshotType.LastDialogPhrase));

@@ -30,21 +30,6 @@ public class SettingsTests
         return _text;
     }
 
-    static void OpenBook(Action _while_loading = null)
-    {
-        UI.OpenCurrentBook("Sample");
-        UI.PreBookUI.ContinueHandler(false);
-        if (_while_loading != null)
-        {
-            Assert.True(EngineHost.RunUntil(() => UI.isLoadingScreenOpened(), 600));
-            _while_loading();
-        }
-        Assert.True(EngineHost.RunUntil(() => GC.BookC.IsOpeningRightNow && GC.BookC.GetBookUIC().RootTF.Find("TextAndChoices").Find("WindowsAndNotifications").Find("TypeYourName").gameObject.activeSelf, 3000));
-        GC.BookC.GetBookUIC().AcceptNameHandler();
-        GC.BookC.GetBookUIC().AcceptChoosingLook();
-        Assert.True(EngineHost.RunUntil(() => GC.BookC.DFCountFromChapterStart > 0, 300));
-    }
-
     [Fact]
     public void SettingsAreShownSavedAndAppliedAndTheTestersHandlersWork()
     {
@@ -77,7 +62,7 @@ public class SettingsTests
         UI.CloseInformationWindowByBigButton();
 
         // the book: location idle silent, music playing
-        OpenBook();
+        GameFixture.OpenSample();
         Assert.True(EngineHost.RunUntil(() => Audio[2].isPlaying && Audio[2].volume == 1f, 300), "no music");
         Assert.Equal(0f, Audio[1].volume);
         GC.BookC.CloseBook(true);
@@ -127,7 +112,7 @@ public class SettingsTests
         Assert.Equal("", AskText);
         GC.AskGenderAnswerHandler(true);
 
-        OpenBook(() =>
+        GameFixture.OpenSample(() =>
         {
             Escape(); // locked by the loading screen
             Assert.True(UI.PreBookUI.isOpened());
@@ -354,9 +339,15 @@ public class SettingsTests
         var _log = new StringWriter();
         TextWriter _out = Console.Out;
         Console.SetOut(_log);
-        UI.OpenVKPage();
-        UI.OpenFBPage();
-        Console.SetOut(_out);
+        try
+        {
+            UI.OpenVKPage();
+            UI.OpenFBPage();
+        }
+        finally
+        {
+            Console.SetOut(_out);
+        }
         UI.HideSocialNetworksWindow();
         Assert.Contains("OpenURL: https://vk.com/example_page", _log.ToString());
         Assert.Contains("OpenURL: https://www.facebook.com/ExamplePage", _log.ToString());

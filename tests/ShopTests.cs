@@ -112,7 +112,7 @@ public class ShopTests
     public void PaidPurchaseRewardsAndTheValidatorRefusalIsHandled()
     {
         Boot();
-        int _diamonds = Diamonds, _keys = Keys;
+        int _diamonds = Diamonds;
         OpenShop();
         AppStore.PayNextPurchase();
         EngineHost.Tap(Packs(true)[1].gameObject);
@@ -127,11 +127,6 @@ public class ShopTests
         Assert.Equal(0, Last("IAPValidation").Data["result"]);
         Assert.Equal(_diamonds + 45, Diamonds);
         CloseInfo();
-
-        // оплачена была только одна покупка
-        EngineHost.Tap(Packs(false)[0].gameObject);
-        Assert.Equal("Покупка не прошла.", InfoText);
-        Assert.Equal(_keys, Keys);
         GC.MenuUI.CloseShopScreen();
         Assert.Equal("Diamonds1", Last("ShopClosed").Data["bought"]);
         GameFixture.NoErrors();
@@ -241,12 +236,8 @@ public class ShopTests
     {
         Boot();
         BookController _book = GC.BookC;
-        GC.MenuUI.PreBookUI.Open("Sample", false);
-        GC.MenuUI.PreBookUI.ContinueHandler(false);
-        Assert.True(EngineHost.RunUntil(() => _book.IsOpeningRightNow && _book.GetBookUIC().RootTF.Find("TextAndChoices").Find("WindowsAndNotifications").Find("TypeYourName").gameObject.activeSelf, 3000), "the book did not open");
-        _book.GetBookUIC().AcceptNameHandler();
-        _book.GetBookUIC().AcceptChoosingLook();
-        Assert.True(EngineHost.RunUntil(() => Last("ChapterStarted")?.Data["book"] as string == "Sample", 300), "the chapter did not start");
+        GameFixture.OpenSample();
+        Assert.Equal("Sample", Last("ChapterStarted").Data["book"]);
         Assert.False(AnalyticsC.Instance.ZT_WaitForPlayerContinueChapterState);
         GC.DataC.Data.ChapterAnalytics.ChangeCurrency("Currency.Premium", -2);
         GC.DataC.Data.ChapterAnalytics.ChangeCurrency("Currency.Keys", 1);

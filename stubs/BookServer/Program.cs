@@ -1,18 +1,13 @@
 // Stand-in of the game's server: serves content/ by path (a folder as a zip, i.e. an AssetBundle), the server time, and IAP validators that always refuse.
 using System.IO.Compression;
 
-string _url = "http://127.0.0.1:5080", _content = null;
-for (int i = 0; i + 1 < args.Length; i++)
-{
-    if (args[i] == "--urls") _url = args[i + 1];
-    else if (args[i] == "--content") _content = args[i + 1];
-}
-var _app = BookServerApp.Start(_url, _content);
+var _app = BookServerApp.Start(args.Length > 1 && args[0] == "--urls" ? args[1] : "http://127.0.0.1:5080");
 Console.WriteLine("BookServer stand-in listening on " + string.Join(", ", _app.Urls));
 _app.WaitForShutdown();
 
 public static class BookServerApp
 {
+    // the server's clock; tests may move it
     public static Func<DateTime> Clock = () => DateTime.UtcNow;
 
     public static WebApplication Start(string _url, string _content_dir = null)
@@ -38,13 +33,11 @@ public static class BookServerApp
             if (!_full.StartsWith(_root + Path.DirectorySeparatorChar))
                 return Results.NotFound();
             if (File.Exists(_full))
-                return Results.File(_full, _full.EndsWith(".json") ? "application/json" : "application/octet-stream");
+                return Results.File(_full);
             if (!Directory.Exists(_full))
                 return Results.NotFound();
             var _zip_data = new MemoryStream();
-            using (var _zip = new ZipArchive(_zip_data, ZipArchiveMode.Create, true))
-                foreach (string _file in Directory.GetFiles(_full, "*", SearchOption.AllDirectories))
-                    _zip.CreateEntryFromFile(_file, Path.GetRelativePath(_full, _file).Replace('\\', '/'));
+            ZipFile.CreateFromDirectory(_full, _zip_data);
             return Results.File(_zip_data.ToArray(), "application/zip");
         });
         _app.StartAsync().Wait();

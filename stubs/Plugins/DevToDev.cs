@@ -1,15 +1,13 @@
 // Stand-in of the DevToDev analytics SDK: records and logs what the game sends; receipts are never verified.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DevToDev
 {
     public enum ReceiptVerificationStatus
     {
-        ReceiptValid,
-        ReceiptNotVerified,
-        ReceiptServerError,
-        ReceiptInternalError,
+        ReceiptNotVerified
     }
 
     public class RecordedCall
@@ -56,11 +54,8 @@ namespace DevToDev
 
         internal static void Record(string _name, IDictionary<string, object> _data)
         {
-            lock (Recorded)
-            {
-                Recorded.Add(new RecordedCall { Name = _name, Data = _data });
-            }
-            string _text = _data == null ? "" : string.Join(", ", System.Linq.Enumerable.Select(_data, _p => _p.Key + "=" + _p.Value));
+            Recorded.Add(new RecordedCall { Name = _name, Data = _data });
+            string _text = _data == null ? "" : string.Join(", ", _data.Select(_p => _p.Key + "=" + _p.Value));
             Console.WriteLine("[DevToDev] " + _name + " " + _text);
         }
     }

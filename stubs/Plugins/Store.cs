@@ -16,7 +16,6 @@ namespace Billing
 
     public class StorePurchase
     {
-        public string   ProductID;
         public string   TransactionID;
         public string   Receipt;        // Unity IAP receipt: {"Store","TransactionID","Payload":{"json","signature"}}
     }
@@ -77,8 +76,9 @@ namespace Billing
             StoreProduct _product = GetProduct(_id);
             if (_product == null || !PayNext)
             {
-                Console.WriteLine("[Store] purchase of " + _id + " failed: " + (_product == null ? "ProductUnavailable" : "PaymentDeclined"));
-                _on_failed(_product == null ? "ProductUnavailable" : "PaymentDeclined");
+                string _reason = _product == null ? "ProductUnavailable" : "PaymentDeclined";
+                Console.WriteLine("[Store] purchase of " + _id + " failed: " + _reason);
+                _on_failed(_reason);
                 return;
             }
             PayNext = false;
@@ -90,7 +90,7 @@ namespace Billing
             string _json    = JsonConvert.SerializeObject(new { orderId = _order, packageName = PACKAGE_NAME, productId = _id, purchaseTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), purchaseState = 0, purchaseToken = Guid.NewGuid().ToString("N") });
             string _payload = JsonConvert.SerializeObject(new { json = _json, signature = Convert.ToBase64String(Guid.NewGuid().ToByteArray()) });
             Console.WriteLine("[Store] purchase of " + _id + " paid, order " + _order);
-            _on_paid(new StorePurchase { ProductID = _id, TransactionID = _order, Receipt = JsonConvert.SerializeObject(new { Store = "GooglePlay", TransactionID = _order, Payload = _payload }) });
+            _on_paid(new StorePurchase { TransactionID = _order, Receipt = JsonConvert.SerializeObject(new { Store = "GooglePlay", TransactionID = _order, Payload = _payload }) });
         }
 
         // только для тестов: следующая покупка будет оплачена

@@ -53,7 +53,7 @@ namespace UnityEngine
         {
             string _key = Find(_name);
             if (_key == null)
-                return new T[0];
+                return Array.Empty<T>();
             return Utf8(entries[_key]).Split('\n').Select(_l => _l.Trim()).Where(_l => _l != "")
                 .Select(_l => (T)Make(typeof(T), _l, null)).ToArray();
         }
@@ -102,7 +102,7 @@ namespace UnityEngine
             return (T)Load(_path, typeof(T));
         }
 
-        // assets of the game live as <output>/Resources/<path>.json (or .txt); art is a blank placeholder
+        // assets of the game live as <output>/Resources/<path>.json; art is a blank placeholder
         public static Object Load(string _path, Type _type)
         {
             string _name = _path.Substring(_path.LastIndexOf('/') + 1);
@@ -116,11 +116,6 @@ namespace UnityEngine
                 Object _object = ScriptableObject.CreateInstance(_type, _o => JsonUtility.Populate(_text, _o));
                 _object.name   = _name;
                 return _object;
-            }
-            if (_type == typeof(TextAsset))
-            {
-                string _found = _json ?? (File.Exists(_file + ".txt") ? _file + ".txt" : null);
-                return _found == null ? null : AssetBundle.Make(_type, _name, File.ReadAllBytes(_found));
             }
             return AssetBundle.Make(_type, _name, null);
         }

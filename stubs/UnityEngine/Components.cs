@@ -19,7 +19,6 @@ namespace UnityEngine
             set => owner.name = value;
         }
 
-        public T GetComponent<T>() => owner.GetComponent<T>();
     }
 
     public class Behaviour : Component
@@ -60,8 +59,7 @@ namespace UnityEngine
         internal static ScriptableObject CreateInstance(Type type, Action<object> fill)
         {
             var o = (ScriptableObject)Activator.CreateInstance(type, true);
-            o.name = "";
-            fill?.Invoke(o);
+            fill(o);
             EngineHost.Message(o, "Awake");
             EngineHost.Message(o, "OnEnable");
             return o;

@@ -11,7 +11,7 @@ namespace UnityEngine
         internal readonly bool inScene;
         internal bool active = true;
 
-        public GameObject(string name) : this(name, new Transform(), true) { }
+        public GameObject(string name) : this(name, new RectTransform(), true) { }
 
         internal GameObject(string name, Transform t, bool inScene)
         {
@@ -52,7 +52,7 @@ namespace UnityEngine
             foreach (var c in components)
                 if (c is T found)
                     return found;
-            return typeof(Component).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract ? (T)(object)GetOrAdd(typeof(T)) : default;
+            return typeof(Component).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract ? (T)(object)AddComponent(typeof(T)) : default;
         }
 
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
@@ -64,7 +64,7 @@ namespace UnityEngine
         internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
-                return type == typeof(RectTransform) ? transform.ToRect() : transform;
+                return transform;
             var c = (Component)Activator.CreateInstance(type, true);
             c.owner = this;
             components.Add(c);

@@ -5,14 +5,9 @@ namespace UnityEngine
 {
     public class Object
     {
-        string objectName;
         internal bool destroyed;
 
-        public virtual string name
-        {
-            get => objectName;
-            set => objectName = value;
-        }
+        public virtual string name { get; set; }
 
         // a destroyed object compares equal to null, as in Unity
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -26,18 +21,12 @@ namespace UnityEngine
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
 
-        // a GameObject (or a component's GameObject) is deep-copied into the scene; another object is copied as it is
+        // a GameObject (the scripts instantiate nothing else) is deep-copied into the scene
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (IsNull(original))
+            if (!(original is GameObject go) || go.destroyed)
                 throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go)
-                return (T)(Object)EngineHost.Clone(go);
-            if (original is Component c)
-                return (T)(Object)EngineHost.Clone(c.gameObject).components[c.gameObject.components.IndexOf(c)];
-            var copy = original.ShallowCopy();
-            copy.name = original.name + "(Clone)";
-            return (T)copy;
+            return (T)(Object)EngineHost.Clone(go);
         }
 
         // takes effect at the end of the frame

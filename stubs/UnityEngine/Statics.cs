@@ -55,9 +55,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static readonly System.Random rng = new System.Random();
-
-        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
+        public static int Range(int min, int max) => max <= min ? min : System.Random.Shared.Next(min, max);
         public static int RandomRange(int min, int max) => Range(min, max);
     }
 
@@ -68,7 +66,6 @@ namespace UnityEngine
         public static float Abs(float f) => Math.Abs(f);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        internal static float Clamp01(float value) => Clamp(value, 0f, 1f);
+        public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
     }
 }

@@ -22,24 +22,12 @@ namespace UnityEngine
             data = null;
         }
 
-        static void Put(string _key, JToken _value)
-        {
-            Data[_key] = _value;
-            Save();
-        }
-
-        static T Get<T>(string _key, JTokenType _type, T _default)
-        {
-            return Data.TryGetValue(_key, out JToken _v) && _v.Type == _type ? _v.ToObject<T>() : _default;
-        }
-
-        public static void SetString(string _key, string _value) { Put(_key, _value); }
-        public static string GetString(string _key, string _default = "") { return Get(_key, JTokenType.String, _default); }
+        public static void SetString(string _key, string _value) { Data[_key] = _value; }
+        public static string GetString(string _key, string _default = "") { return Data.TryGetValue(_key, out JToken _v) && _v.Type == JTokenType.String ? (string)_v : _default; }
 
         public static void DeleteAll()
         {
             Data.RemoveAll();
-            Save();
         }
 
         public static void Save()
@@ -100,16 +88,11 @@ namespace UnityEngine
 
         public static T FromJson<T>(string _json)
         {
-            return (T)FromJson(_json, typeof(T));
-        }
-
-        static object FromJson(string _json, Type _type)
-        {
             if (string.IsNullOrEmpty(_json))
-                return null;
+                return default;
             try
             {
-                return JsonConvert.DeserializeObject(_json, _type, settings);
+                return JsonConvert.DeserializeObject<T>(_json, settings);
             }
             catch (JsonException _e)
             {
@@ -130,9 +113,9 @@ namespace UnityEngine
             }
         }
 
-        public static string ToJson(object _obj, bool _pretty_print = false)
+        public static string ToJson(object _obj)
         {
-            return _obj == null ? "" : JsonConvert.SerializeObject(_obj, _pretty_print ? Formatting.Indented : Formatting.None, settings);
+            return _obj == null ? "" : JsonConvert.SerializeObject(_obj, settings);
         }
     }
 }

@@ -95,21 +95,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        // GetComponent<RectTransform> of an object with a plain Transform turns it into a RectTransform
-        internal RectTransform ToRect()
-        {
-            if (this is RectTransform rt)
-                return rt;
-            var r = new RectTransform { owner = owner, parentT = parentT, children = children, local = local, scale = scale, localEulerAngles = localEulerAngles };
-            owner.components[0] = r;
-            if (parentT != null)
-                parentT.children[parentT.children.IndexOf(this)] = r;
-            foreach (var child in children)
-                child.parentT = r;
-            destroyed = true;
-            return r;
-        }
     }
 
     // anchoredPosition is the local position (anchors at the parent's pivot); sizeDelta is independent

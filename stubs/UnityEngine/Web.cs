@@ -62,7 +62,7 @@ namespace UnityEngine
             await Task.Yield();
             try
             {
-                using var _client = new HttpClient(new HttpClientHandler());
+                using var _client = new HttpClient();
                 using var _req    = new HttpRequestMessage(_post == null ? HttpMethod.Get : HttpMethod.Post, url) { Content = _post };
                 using var _resp   = await _client.SendAsync(_req, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
                 long _len         = _resp.Content.Headers.ContentLength ?? 0;
@@ -118,7 +118,7 @@ namespace UnityEngine
         public bool isDone => task.IsCompleted;
         public float progress => isDone ? 1f : received;
         public string error => isDone ? failure : null;
-        public byte[] bytes => isDone && data != null ? data : new byte[0];
+        public byte[] bytes => isDone && data != null ? data : Array.Empty<byte>();
         public string text => AssetBundle.Utf8(bytes);
 
         public AssetBundle assetBundle
