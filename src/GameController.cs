@@ -29,13 +29,11 @@ public class GameController : MonoBehaviour
     public NotificationController NotificationC;
     public AnalyticsC Analytics;
     public TimersController Timers;
-    public KeysController Keys;
+    public KeysController KeysC;
     public AIReader Reader;
     public Purchaser Store;
-    public BundlesController Bundles;
 
     public SaveLoadSystem DataC;
-    private bool MenuWasInited;
     private bool AskedAfterThisChapter, PushAskIsOpened;
 
     // в Awake - только то, что может понадобиться чужим Start; сам запуск - в Start, когда все Awake уже прошли
@@ -43,7 +41,6 @@ public class GameController : MonoBehaviour
     {
         instance    = this;
         DataC       = new SaveLoadSystem();
-        LocalizC.Init();
     }
 
     void Start()
@@ -88,11 +85,7 @@ public class GameController : MonoBehaviour
         }
         AB_Controller.LoadUserData(DataC.Data.ABTestsData);
 
-        if (!MenuWasInited)
-        {
-            MenuUI.Init();
-            MenuWasInited = true;
-        }
+        MenuUI.Init();
         MenuUI.FillGenresList(_genres);
         MenuUI.GameLoadingUI.Close();
 

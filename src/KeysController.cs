@@ -60,9 +60,7 @@ public class KeysController : MonoBehaviour
     //ключи куплены из окна ожидания: ожидание закончено
     public void SetReduceWaitingSuccessPurchaseState()
     {
-        GetData().IsRecoveringKeysActive = false;
-        GameController.instance.DataC.Save();
-        GameController.instance.NotificationC.UpdateAllNotifications();
+        CheckKeysCount((int)GameController.instance.DataC.Keys, 0, false);
     }
 
     //вместо ожидания - ключи: на верхнем блоке и в открытой книге
@@ -89,7 +87,6 @@ public class KeysController : MonoBehaviour
 
     private RecoveringKeysData GetData()
     {
-        SaveLoadData _save          = GameController.instance.DataC.Data;
-        return _save.KeysData ?? (_save.KeysData = new RecoveringKeysData());
+        return GameController.instance.DataC.Data.KeysData;
     }
 }

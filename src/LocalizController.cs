@@ -12,11 +12,7 @@ public class LocalizController : MonoBehaviour
 
     void Awake()
     {
-        instance = this;
-    }
-
-    public void Init()
-    {
+        instance        = this;
         GeneralDict     = new Dictionary<string, string>();
         BookDict        = new Dictionary<string, string>();
         foreach (LocalizTableData _d in Resources.Load<LocalizTable>("LocalizTable").dataArray)

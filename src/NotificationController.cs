@@ -16,7 +16,7 @@ public class NotificationController : MonoBehaviour
         {
             return;
         }
-        if (_data.KeysData != null && _data.KeysData.IsRecoveringKeysActive)
+        if (_data.KeysData.IsRecoveringKeysActive)
         {
             Schedule(KEY_RESTORED_ID, _data.KeysData.RecoveringNextKeyFinishTimer, Localiz.Native("Ключ восстановлен!"), Localiz.Native("Продолжи свою историю."));
         }

@@ -1,6 +1,5 @@
 using System;
 using Billing;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 // Покупки в магазине приложений: каталог товаров игры, цены магазина, покупка с ответом в ShopInfo, состояние VIP-подписки
@@ -25,10 +24,7 @@ public class Purchaser : MonoBehaviour
 
     public void StartInit()
     {
-        if (!Initialized)
-        {
-            Initialized = AppStore.Initialize(Array.ConvertAll(Items, _i => _i.MarketID));
-        }
+        Initialized = AppStore.Initialize(Array.ConvertAll(Items, _i => _i.MarketID));
     }
 
     public InAppData GetItemData(EShopSection _section, int _id)
@@ -55,7 +51,7 @@ public class Purchaser : MonoBehaviour
         AppStore.Purchase(_item.MarketID, (StorePurchase _purchase) =>
         {
             StoreProduct _product = AppStore.GetProduct(_item.MarketID);
-            ShopInfo.PurchaseComplete(_item, new RevenueData(_item.MarketID, _purchase.TransactionID, _product.Price, _product.Currency), _purchase.Receipt, IsReceiptValid(_purchase.Receipt, _item.MarketID));
+            ShopInfo.PurchaseComplete(_item, new RevenueData(_item.MarketID, _purchase.TransactionID, _product.Price, _product.Currency), _purchase.Receipt, false);
             GameController.instance.BookC.SyncCurrenciesValues();
             GameController.instance.BookC.ResaveSnapshotAfterPurchase();
         }, (string _reason) =>
@@ -73,21 +69,5 @@ public class Purchaser : MonoBehaviour
     public bool IsSubscriptionActive()
     {
         return AppStore.IsSubscribed(GetItemData(EShopSection.VIP, 0).MarketID);
-    }
-
-    // локальная проверка чека (как CrossPlatformValidator Unity IAP): подписанный чек Google Play этого приложения на этот товар
-    private static bool IsReceiptValid(string _receipt, string _market_id)
-    {
-        try
-        {
-            GPlayPayload _payload   = JsonUtility.FromJson<GPlayPayload>(JsonUtility.FromJson<UnityIAPReceipt>(_receipt).Payload);
-            JObject _json           = JObject.Parse(_payload.json);
-            return !string.IsNullOrEmpty(_payload.signature) && (string)_json["packageName"] == BUNDLE_ID && (string)_json["productId"] == _market_id;
-        }
-        catch (Exception _e)
-        {
-            Debug.Log("receipt is not valid: " + _e.Message);
-            return false;
-        }
     }
 }

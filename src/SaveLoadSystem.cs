@@ -146,8 +146,7 @@ public class SaveLoadSystem
 
     public bool IsBookFinished(string _id)
     {
-        BookLoadData _book = Data.Books.Find(_b => _b.ID == _id);
-        return _book != null && _book.Finished;
+        return GetBookData(_id).Finished;
     }
 
     // номер последней пройденной главы (0 - ни одной): снимок LastDialogPhrase стоит на следующей главе
