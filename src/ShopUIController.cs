@@ -475,7 +475,7 @@ public class ShopUIController : MonoBehaviour
                 
                 if(day_count >= BONUS_DIAMONDS_COUNT)
                 {
-                    int addstandstable_hour = Mathf.CeilToInt( (float) (new DateTime((long)end_time) - DateTime.Now).TotalHours);
+                    int addstandstable_hour = Mathf.CeilToInt( (float) (new DateTime((long)end_time) - DateTime.UtcNow).TotalHours);
                     
                     MenuUIC.OpenInformationWindow(string.Format(Localiz.Native("Превышен суточный лимит получения алмазов (" 
                         + BONUS_DIAMONDS_COUNT + " шт). Попробуйте через {0}ч."), addstandstable_hour), string.Empty, delegate() 
