@@ -114,7 +114,7 @@ public class SettingsTests
 
         GameFixture.OpenSample(() =>
         {
-            Escape(); // locked by the loading screen
+            UI.EscapeHandler(); // locked by the loading screen, in the frame it is seen open (the chapter may finish loading within Escape()'s frames)
             Assert.True(UI.PreBookUI.isOpened());
         });
         Assert.Equal("", AskText);
