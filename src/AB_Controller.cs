@@ -40,7 +40,7 @@ public static class AB_Controller
 
                 // if device platform is Android - get data for Android
                 // else - get data for iOS
-                ServerABTestPlatformData platform_data = GameController.GetPlatform() == RuntimePlatform.Android ? _server_data.Platforms.Android : _server_data.Platforms.iOS;
+                ServerABTestPlatformData platform_data = _server_data == null ? new ServerABTestPlatformData() : GameController.GetPlatform() == RuntimePlatform.Android ? _server_data.Platforms.Android : _server_data.Platforms.iOS;
 
             ab_data.ID = _id;
             if(_old_user == false)

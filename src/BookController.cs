@@ -48,6 +48,7 @@ public class BookController : MonoBehaviour
     public int DFCountFromChapterStart;
 
     private Coroutine ChangeMusicCoroutine;
+    private Coroutine ChangeLocationIdleCoroutine;
 
     public bool FirstSubchapterInChapter;
     public bool FirstDFInChapter;
@@ -73,8 +74,8 @@ public class BookController : MonoBehaviour
 
     public int GetActualChapterN(string _id)
     {
-        LoadData = SaveLoad.GetBookData(_id);
-        StorySnapshot _snapshot = LoadData.GetSnapshot(ESnapshotType.LastDialogPhrase);
+        BookLoadData _data = SaveLoad.GetBookData(_id);
+        StorySnapshot _snapshot = _data.GetSnapshot(ESnapshotType.LastDialogPhrase);
 
         if (_snapshot != null)
         {
@@ -82,7 +83,7 @@ public class BookController : MonoBehaviour
             if (_ch_ind > 12)
             {
                 _snapshot.CurrentChapterIndex = 11;
-                LoadData.SetSnapshot(ESnapshotType.LastDialogPhrase, _snapshot);
+                _data.SetSnapshot(ESnapshotType.LastDialogPhrase, _snapshot);
             }
 
             return _snapshot.CurrentChapterIndex + 1;
@@ -552,7 +553,8 @@ public class BookController : MonoBehaviour
 
     public void ChangeLocationIdle(string _l_aid)
     {
-        StartCoroutine(SwitchLocationIdle(_l_aid));
+        if (ChangeLocationIdleCoroutine != null) StopCoroutine(ChangeLocationIdleCoroutine);
+        ChangeLocationIdleCoroutine = StartCoroutine(SwitchLocationIdle(_l_aid));
     }
 
     public string GetPlayerName()

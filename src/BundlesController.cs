@@ -52,9 +52,10 @@ public class BundlesController : MonoBehaviour
         }
         else
         {
-            if (instance == this)
+            if (instance != this)
             {
                 Destroy(gameObject);
+                return;
             }
         }
         Init();
@@ -334,6 +335,10 @@ public class BundlesController : MonoBehaviour
             {
                 _max_chapter_n = _ch_n;
             }
+        }
+        if (_max_chapter_n == -1)
+        {
+            return null;
         }
         AssetBundle ab = GetAssetBundleByChapterN(_max_chapter_n);
         PrevLocationIdle = ab.LoadAsset<AudioClip>(_ldata.SoundIdleName);

@@ -96,7 +96,7 @@ public class BundlesManager : MonoBehaviour
             AssetBundle _bundle;
             if (!LoadedBundles.TryGetValue(_names[i], out _bundle))
             {
-                WWW _www = WWW.LoadFromCacheOrDownload(SM.GetBundleRootUrl() + _names[i], 1);
+                using WWW _www = WWW.LoadFromCacheOrDownload(SM.GetBundleRootUrl() + _names[i], 1);
                 while (!_www.isDone)
                 {
                     if (_progress != null)

@@ -118,10 +118,10 @@ public class MainDynamicSlider : MonoBehaviour {
         if (FingerActive) {
             Vector2 _pos = Input.mousePosition;
             if (_pos != FingerLastPos) {
-                float _ratio = Mathf.Abs(FingerLastPos.x - FingerStartPos.x) / Screen.width;
+                float _ratio = Mathf.Abs(_pos.x - FingerStartPos.x) / Screen.width;
                 float _width = GetPlateWidth();
                 if (_ratio > 0.01f) {
-                    ForcedOffset = _width * _ratio * (FingerLastPos.x < FingerStartPos.x ? -1 : 1);
+                    ForcedOffset = _width * _ratio * (_pos.x < FingerStartPos.x ? -1 : 1);
                     MoveAllPlatesFromStartOffset(ForcedOffset);
                 }
                 else {

@@ -558,7 +558,7 @@ public class MenuUIController : MonoBehaviour
 			TrackingBookTimer = new UINearestBookTimer();
 			TrackingBookTimer.TxtComp = _timer_text;
 			TrackingBookTimer.CheckTimer = 5 * 60;
-			TrackingBookTimer.UpdateTime = _book_info.Profile.GetNextUpdateDate(_is_vip);
+			TrackingBookTimer.UpdateTime = _nearest_date;
 		}
 		else
 		{

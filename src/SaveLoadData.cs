@@ -268,7 +268,7 @@ public class BookLoadData
 
     public void UpdateGridInfo(int _chapter_n, AJGridAssetChapterJSON _chapter_info)
     {
-        if (AssetsGrid.Chapters.Count < _chapter_n)
+        while (AssetsGrid.Chapters.Count < _chapter_n)
         {
             AssetsGrid.Chapters.Add(_chapter_info);
         }

@@ -26,7 +26,7 @@ public class ServerManager : MonoBehaviour
             _dbg                                = "debug/";
         }
 
-        string s                                = SERVER_URL;
+        string s                                = string.Empty;
 
 		#if UNITY_ANDROID
 		s 										= "android/";

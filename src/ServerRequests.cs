@@ -35,6 +35,7 @@ public class ServerGetRequest
         }
 
         _handler(_www.text);
+        _www.Dispose();
     }
 }
 

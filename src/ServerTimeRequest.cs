@@ -5,7 +5,7 @@ using System;
 [Serializable]
 public class JSON_ServerTime
 {
-    public float time;
+    public double time;
 }
 
 public class ServerTimeRequest
@@ -50,6 +50,7 @@ public class ServerTimeRequest
             time_str = JsonUtility.FromJson<JSON_ServerTime>(www.text);
         }
         catch{ time_str = null; }
+        www.Dispose();
         
         if (time_str != null)
         {

@@ -231,7 +231,7 @@ public class ShopUIController : MonoBehaviour
         if (OpenState && ShopInfo.UserBehaviourInShop != null)
             ShopInfo.UserBehaviourInShop.Duration += Time.deltaTime;
         
-        if (BonusDiamondTimer > 0)
+        if (OpenState && BonusDiamondTimer > 0)
         {
             BonusDiamondTimer -= Time.deltaTime;
             

@@ -2057,7 +2057,7 @@ public class UIBookInfo : MonoBehaviour
         }
         else
         {
-            return CurrenciesChoices[_type-1].States[_n];
+            return _type - 1 < CurrenciesChoices.Length ? CurrenciesChoices[_type-1].States[_n] : RegularChoice.States[_n];
         }
     }
 
@@ -2445,12 +2445,12 @@ public class UIBookInfo : MonoBehaviour
             }
         }
 
-        if ( Input.GetKeyUp(KeyCode.E) )
+        if ( GameController.instance.IsDBGModeActive() && Input.GetKeyUp(KeyCode.E) )
         {
             ShowChapterEndWindow();
         }
 
-        if ( Input.GetKeyUp(KeyCode.R) )
+        if ( GameController.instance.IsDBGModeActive() && Input.GetKeyUp(KeyCode.R) )
         {
             DC.EndCurrentChapter();
         }

@@ -154,6 +154,15 @@ public class BookFlowTests
     {
         OpenSample();
         Assert.Equal("c1_f1", Current);
+
+        // клавиши редактора E и R у игрока ничего не делают: ни окна конца главы, ни награды
+        int _diamonds = GC.DataC.Diamonds;
+        EngineHost.KeyUp(KeyCode.E);
+        EngineHost.RunFrames(2);
+        EngineHost.KeyUp(KeyCode.R);
+        EngineHost.RunFrames(2);
+        Assert.False(EndWindow.gameObject.activeSelf);
+        Assert.Equal((_diamonds, 1), ((int)GC.DataC.Diamonds, Book.GetCurrentChapterN()));
         EngineHost.RunSeconds(3f);
         Assert.Equal("Однажды утром на тихой улице...", Dialog.Find("TellerBlock").ChildTxt("Text").text);
         Assert.Equal("Loc_Street", Snapshot(ESnapshotType.LastDialogPhrase).CurrentLocationAID);
@@ -266,6 +275,34 @@ public class BookFlowTests
         Assert.Null(Book.CurrentChoice);
         Assert.Contains(Current, new[] { "c1_f14", "c1_f15" });
         GameFixture.NoErrors();
+
+        // книга, где gold - валюта кармы (последняя в списке, без своих кнопок выбора): выбор с условием на неё - обычная кнопка
+        WebApplication _server = GameFixture.ServerWith(_content =>
+        {
+            string _meta = Path.Combine(_content, "android", "release", "v1", "sample_bin_v1", "Assets", "Bundles", "Sample", "Bin", "Meta.json");
+            JObject _json = JObject.Parse(File.ReadAllText(_meta));
+            _json["StandartizedUI"] = true;
+            _json["KarmaCurrency"] = "gold";
+            File.WriteAllText(_meta, _json.ToString());
+        });
+        try
+        {
+            GameFixture.Start();
+            Assert.True(EngineHost.RunUntil(() => !GC.MenuUI.GameLoadingUI.isOpened(), 900));
+            ReadSample();
+            ReadTo("c1_f4");
+            OpenChoice();
+            Choose(1);
+            ReadTo("c1_f9");
+            OpenChoice();
+            Assert.False(ChoiceLine(0).Find("LockIcon").gameObject.activeSelf);
+            GameFixture.NoErrors();
+        }
+        finally
+        {
+            GameFixture.Stop(_server);
+            GameFixture.ServerUp();
+        }
     }
 
     static Transform EndWindow => Windows.Find("EndChapterWindow");
@@ -329,6 +366,15 @@ public class BookFlowTests
         Assert.False(EndWindow.Find("ContinueButtonRight").gameObject.activeSelf);
         Assert.True(Book.GetBookLoadData().Finished);
         GameFixture.NoErrors();
+
+        // сетка ассетов второй главы сохранена раньше первой
+        BookLoadData _data = new BookLoadData("Sample");
+        _data.InitFirstDownload("1");
+        _data.SetAssetsGrid();
+        AJGridAssetChapterJSON _grid = new AJGridAssetChapterJSON();
+        _data.UpdateChapterVersionWithGrid(2, "1", _grid);
+        Assert.Same(_grid, _data.GetAssetGrid().Chapters[1]);
+        Assert.Equal("1", _data.GetChapterVersion(2));
     }
 
     // последняя открытая бесплатному игроку глава (каталог, где бесплатно открыта одна): вместо продолжения - VIP и таймер еженедельного выхода
@@ -350,7 +396,7 @@ public class BookFlowTests
             Assert.True(EngineHost.RunUntil(() => !GC.MenuUI.GameLoadingUI.isOpened(), 900));
             ReadSample();
 
-            EngineHost.KeyUp(KeyCode.R);
+            Book.EndCurrentChapter();
             EngineHost.RunFrames(2);
             Assert.True(EndWindow.gameObject.activeSelf);
             Assert.False(EndWindow.Find("ContinueButtonRight").gameObject.activeSelf);

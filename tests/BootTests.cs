@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -82,6 +83,27 @@ public class BootTests
         _gc.UpdateJSONInfo();
         Assert.True(EngineHost.RunUntil(() => _rows[1] == null, 300));
         Assert.Equal(3, Cards(Rows(_gc)[1]).Count);
+
+        // a new player while the server lists no settings for one of the game's A/B tests: left out of that test
+        WebApplication _server = GameFixture.ServerWith(_content =>
+        {
+            string _stories = Path.Combine(_content, "release", "stories.json");
+            JObject _catalogue = JObject.Parse(File.ReadAllText(_stories));
+            _catalogue["ABTests"].First(_t => (string)_t["ID"] == "NotifWindowLocation").Remove();
+            File.WriteAllText(_stories, _catalogue.ToString());
+        });
+        try
+        {
+            GameFixture.Start();
+            Assert.True(EngineHost.RunUntil(() => !GameController.instance.MenuUI.GameLoadingUI.isOpened(), 900), "the game did not boot");
+            GameFixture.NoErrors();
+            Assert.Equal(ABTestsState.Disabled, new SaveLoadSystem().Data.ABTestsData.Find(_t => _t.ID == ABTestsIDE.NotifWindowLocation).State);
+        }
+        finally
+        {
+            GameFixture.Stop(_server);
+            GameFixture.ServerUp();
+        }
     }
 
     [Fact]
@@ -195,7 +217,7 @@ public class BootTests
             long _final = -2;
             _timers.GetFinalTime(600, _t => _final = _t);
             Assert.True(EngineHost.RunUntil(() => _final != -2, 300));
-            // the server clock is two hours ahead (its seconds reach the game as a float: about 2 minutes of rounding)
+            // the server clock is two hours ahead
             Assert.InRange((_final - System.DateTime.UtcNow.Ticks) / System.TimeSpan.TicksPerSecond, 7200 + 600 - 150, 7200 + 600 + 150);
             Assert.InRange(_timers.GetLocalDiffInSeconds(_final), 595, 600);
 

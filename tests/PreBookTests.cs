@@ -85,6 +85,12 @@ public class PreBookTests
         Assert.Equal(_keys - 1, (int)GC.DataC.Keys);
         Menu.CloseInformationWindowByBigButton();
 
+        // второй BundlesController (сцена загружена ещё раз) уничтожается, менеджеры остаются у первого
+        GameObject _second = new GameObject("BundlesController");
+        _second.AddComponent<BundlesController>();
+        EngineHost.RunFrames(1);
+        Assert.True(_second == null);
+
         // оплаченная глава: ключ больше не тратится, бандлы скачиваются, книга открывается
         GameFixture.ServerUp();
         Read();
@@ -140,9 +146,22 @@ public class PreBookTests
         Assert.True(EngineHost.RunUntil(() => Book.IsOpeningRightNow, 300), "no way back into the story");
         Assert.Equal(_phrase, Book.FlowPlayer.GetCurrentObjectId());
 
+        // номер главы другой книги (как его спрашивает меню) не подменяет сохранение открытой книги
+        Assert.Equal(1, Book.GetActualChapterN("OldManor"));
+        _wrapper = Book.GetBookUIC().RootTF.Find("TopAndCharacter").Find("Root").Find("ContinueHandlerWrapper").gameObject;
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.True(EngineHost.RunUntil(() => _wrapper.activeInHierarchy, 300));
+            EngineHost.Tap(_wrapper);
+        }
+        EngineHost.RunFrames(2);
+
         // "заново" в окне книги: прогресс книги стёрт, окно снова предлагает читать
         EngineHost.Tap(Book.GetBookUIC().RootTF.Find("TopAndCharacter").Find("Root").Find("TopBlock").Find("HomeButton").gameObject);
         EngineHost.RunFrames(2);
+        Assert.Null(GC.DataC.GetBookData("OldManor").GetSnapshot(ESnapshotType.LastDialogPhrase));
+        Assert.Equal(Book.FlowPlayer.GetCurrentObjectId(), GC.DataC.GetBookData("Sample").GetSnapshot(ESnapshotType.LastDialogPhrase).EntryObjectID);
+        Assert.NotEqual(_phrase, Book.FlowPlayer.GetCurrentObjectId());
         TapSample();
         PreBook.RestartHandler();
         Assert.True(PreBook.isOpened());

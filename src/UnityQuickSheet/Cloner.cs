@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityQuickSheet
@@ -18,7 +19,7 @@ namespace UnityQuickSheet
                 throw new ArgumentNullException("Object cannot be null");
             }
 
-            return (T)Process(obj);
+            return (T)Process(obj, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
 
         }
 
@@ -26,8 +27,9 @@ namespace UnityQuickSheet
         /// Processes the specified object.
         /// </summary>
         /// <param name="obj">The object to clone.</param>
+        /// <param name="copies">The copies made so far by their originals: an object met again gets the same copy.</param>
         /// <returns></returns>
-        static object Process(object obj)
+        static object Process(object obj, Dictionary<object, object> copies)
         {
             if (obj == null) return null;
             var type = obj.GetType();
@@ -38,14 +40,26 @@ namespace UnityQuickSheet
                 return obj;
             }
 
+            object copy;
+            if (copies.TryGetValue(obj, out copy))
+            {
+                return copy;
+            }
+
             // Special handling of array types
             if (type.IsArray)
             {
-                var elemType = type.GetElementType();
                 var source = obj as Array;
-                var target = Array.CreateInstance(elemType, source.Length);
+                var target = (Array)source.Clone();
+                copies[obj] = target;
+                var index = new int[source.Rank];
                 for (int i = 0; i < source.Length; i++) {
-                    target.SetValue(Process(source.GetValue(i)), i);
+                    int rest = i;
+                    for (int d = source.Rank - 1; d >= 0; d--) {
+                        index[d] = source.GetLowerBound(d) + rest % source.GetLength(d);
+                        rest /= source.GetLength(d);
+                    }
+                    target.SetValue(Process(source.GetValue(index), copies), index);
                 }
                 return Convert.ChangeType(target, obj.GetType());
             }
@@ -53,15 +67,21 @@ namespace UnityQuickSheet
             if (type.IsClass)
             {
                 object targetObj = Activator.CreateInstance(obj.GetType());
-                FieldInfo[] fields = type.GetFields(BindingFlags.Public |
-                                    BindingFlags.NonPublic | BindingFlags.Instance);
+                copies[obj] = targetObj;
+                var fields = new List<FieldInfo>();
+                for (Type t = type; t != null; t = t.BaseType)
+                    fields.AddRange(t.GetFields(BindingFlags.Public |
+                                    BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly));
                 foreach (FieldInfo field in fields)
                 {
                     object fieldValue = field.GetValue(obj);
                     if (fieldValue == null)
+                    {
+                        field.SetValue(targetObj, null);
                         continue;
+                    }
 
-                    field.SetValue(targetObj, Process(fieldValue));
+                    field.SetValue(targetObj, Process(fieldValue, copies));
                 }
                 return targetObj;
             }
