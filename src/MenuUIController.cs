@@ -553,8 +553,6 @@ public class MenuUIController : MonoBehaviour
 
 		if(_nearest_book != string.Empty)
 		{
-			AvailableBookInfo _book_info = GC.ServerM.getBookInfoByID(_nearest_book);
-
 			TrackingBookTimer = new UINearestBookTimer();
 			TrackingBookTimer.TxtComp = _timer_text;
 			TrackingBookTimer.CheckTimer = 5 * 60;
