@@ -323,7 +323,7 @@ public class BundlesController : MonoBehaviour
     {
         AJMetaLocationData _ldata = GetLocationMetaDataByAID(_laid);
         List<AJMetaLocationData> _same_s_locs = Meta.Locations.FindAll(_loc => _loc.SoundIdleName == _ldata.SoundIdleName);
-        int _max_chapter_n = -1;
+        int _min_chapter_n = -1;
         for (int i = 0; i < _same_s_locs.Count; i++)
         {
             int _ch_n = GetChapterNByAssetAID(_same_s_locs[i].AID);
@@ -331,16 +331,16 @@ public class BundlesController : MonoBehaviour
             {
                 continue;
             }
-            if (_max_chapter_n == -1 || _max_chapter_n > _ch_n)
+            if (_min_chapter_n == -1 || _min_chapter_n > _ch_n)
             {
-                _max_chapter_n = _ch_n;
+                _min_chapter_n = _ch_n;
             }
         }
-        if (_max_chapter_n == -1)
+        if (_min_chapter_n == -1)
         {
             return null;
         }
-        AssetBundle ab = GetAssetBundleByChapterN(_max_chapter_n);
+        AssetBundle ab = GetAssetBundleByChapterN(_min_chapter_n);
         PrevLocationIdle = ab.LoadAsset<AudioClip>(_ldata.SoundIdleName);
         return PrevLocationIdle;
     }
@@ -377,7 +377,7 @@ public class BundlesController : MonoBehaviour
     public Sprite[] GetAllSpritesFromChAtlas(AJMetaCharacterData _ch_data)
     {
         List<AJMetaCharacterData> _same_atlas_chs = Meta.Characters.FindAll(_ch => _ch.AtlasFileName == _ch_data.AtlasFileName);
-        int _max_chapter_n = -1;
+        int _min_chapter_n = -1;
         for (int i = 0; i < _same_atlas_chs.Count; i++)
         {
             int _ch_n = GetChapterNByAssetAID(_same_atlas_chs[i].AID);
@@ -385,12 +385,12 @@ public class BundlesController : MonoBehaviour
             {
                 continue;
             }
-            if (_max_chapter_n == -1 || _max_chapter_n > _ch_n)
+            if (_min_chapter_n == -1 || _min_chapter_n > _ch_n)
             {
-                _max_chapter_n = _ch_n;
+                _min_chapter_n = _ch_n;
             }
         }
-        AssetBundle ab = GetAssetBundleByChapterN(_max_chapter_n);
+        AssetBundle ab = GetAssetBundleByChapterN(_min_chapter_n);
         Sprite[] spritess = ab.LoadAssetWithSubAssets<Sprite>(_ch_data.AtlasFileName);
         return spritess;
     }

@@ -336,7 +336,7 @@ public class BookLoadData
             Snapshots.Add(_data);
         }
     }
-    public bool IsChapterScreenshotExist(int _chapter_ind)
+    public bool IsChapterSnapshotExist(int _chapter_ind)
     {
         if (SnapshotsByChapters == null)
         {

@@ -43,20 +43,20 @@ public class ServerTimeRequest
             yield break;
         }
         
-        JSON_ServerTime time_str;
+        JSON_ServerTime time_data;
         
         try
         {
-            time_str = JsonUtility.FromJson<JSON_ServerTime>(www.text);
+            time_data = JsonUtility.FromJson<JSON_ServerTime>(www.text);
         }
-        catch{ time_str = null; }
+        catch{ time_data = null; }
         www.Dispose();
         
-        if (time_str != null)
+        if (time_data != null)
         {
             TimeSpan timeSpan = new DateTime(1970, 1, 1) - new DateTime(1900, 1, 1);
             
-            long server_ticks = (long)(time_str.time * 1000f) + (long)timeSpan.TotalMilliseconds;
+            long server_ticks = (long)(time_data.time * 1000f) + (long)timeSpan.TotalMilliseconds;
             
             _handler(server_ticks);
         }

@@ -178,7 +178,7 @@ public class SettingsUIScreen : MonoBehaviour
             BookLoadData _current_book      = _sl.GetBookData(_book_id);
             int _chapter_0_n                = _chapter_number - 1;
 
-            if (_ok && _current_book.IsChapterScreenshotExist(_chapter_0_n))
+            if (_ok && _current_book.IsChapterSnapshotExist(_chapter_0_n))
             {
                 _current_book.SetChapterSnapshotAsLast(_chapter_0_n);
                 

@@ -105,7 +105,7 @@ public static class ShopInfo
                 {
                     _gc.MenuUI.UpdateTopBlockCurrencies();	
                 }                
-                string _moscow_time             = Localiz.Native("Покупка прошла успешно");
+                string _message                 = Localiz.Native("Покупка прошла успешно");
                 if (_data.GameType != EShopSection.VIP)
                 {
                     if (UserBehaviourInShop != null && string.IsNullOrEmpty(UserBehaviourInShop.PlayerBuyedItem))
@@ -113,9 +113,9 @@ public static class ShopInfo
                         UserBehaviourInShop.PlayerBuyedItem = _data.GameType.ToString() + _data.GameID;
                     }
                 } else {
-                    _moscow_time                   = Localiz.Native("Подписка успешно активирована!");
+                    _message                       = Localiz.Native("Подписка успешно активирована!");
                 }
-                _uic.OpenInformationWindow(_moscow_time, string.Empty, null);
+                _uic.OpenInformationWindow(_message, string.Empty, null);
                 if (PurchaseSource == PurchaseSourceEnum.ReduceTicketsWaitingWindow)
                 {
                     KeysController.Instance.SetReduceWaitingSuccessPurchaseState();

@@ -475,10 +475,10 @@ public class ShopUIController : MonoBehaviour
                 
                 if(day_count >= BONUS_DIAMONDS_COUNT)
                 {
-                    int addstandstable_hour = Mathf.CeilToInt( (float) (new DateTime((long)end_time) - DateTime.UtcNow).TotalHours);
+                    int hours_left = Mathf.CeilToInt( (float) (new DateTime((long)end_time) - DateTime.UtcNow).TotalHours);
                     
                     MenuUIC.OpenInformationWindow(string.Format(Localiz.Native("Превышен суточный лимит получения алмазов (" 
-                        + BONUS_DIAMONDS_COUNT + " шт). Попробуйте через {0}ч."), addstandstable_hour), string.Empty, delegate() 
+                        + BONUS_DIAMONDS_COUNT + " шт). Попробуйте через {0}ч."), hours_left), string.Empty, delegate() 
                     {
                         GameController.instance.AskAboutPushTrigger(GameController.AskAboutPushTypeE.RestoringDiamonds);
                     });
@@ -542,18 +542,18 @@ public class ShopUIController : MonoBehaviour
     
     public void OpenVideoAdRewardWindow(int _remained_count)
     {
-        string text1 = string.Empty;
+        string message = string.Empty;
         
         if (_remained_count == 0)
         {
-            text1 = "Алмаз зачислен на счёт. На сегодня бонусных алмазов больше нет!";
+            message = "Алмаз зачислен на счёт. На сегодня бонусных алмазов больше нет!";
         }
         else
         {
-            text1 = "Алмаз зачислен на счёт. Ты можешь получить ещё " + _remained_count + " сегодня.";
+            message = "Алмаз зачислен на счёт. Ты можешь получить ещё " + _remained_count + " сегодня.";
         }
         
-        MenuUIC.OpenInformationWindow(Localiz.Native(text1));
+        MenuUIC.OpenInformationWindow(Localiz.Native(message));
         
         GC.DataC.ChangeCurrencies(1, 0, true);
         GC.MenuUI.UpdateTopBlockCurrencies();

@@ -434,15 +434,15 @@ public class UIBookInfo : MonoBehaviour
 
         IncrResPlateSprites = IRPS.ToArray();
 
-        List<Sprite> _hZL = new List<Sprite>();
+        List<Sprite> _hexagons = new List<Sprite>();
         string[]     _evc = { "red", "green", "purple", "yellow", "blue" };
 
         for ( int k = 0; k < _evc.Length; k++ )
         {
-            _hZL.Add(_bundle.LoadAsset<Sprite>(_bundle_root + "/CharacterPlates/" + _evc[k] + "_character_plate.png"));
+            _hexagons.Add(_bundle.LoadAsset<Sprite>(_bundle_root + "/CharacterPlates/" + _evc[k] + "_character_plate.png"));
         }
 
-        EmotionHexagons = _hZL.ToArray();
+        EmotionHexagons = _hexagons.ToArray();
 
         Sprite[] _hm_btn_states_sprites = new Sprite[3];
         _hm_btn_states_sprites[0] = _bundle.LoadAsset<Sprite>(_bundle_root + "/Others/HomeButton/home_btn_idle.png");
@@ -1451,11 +1451,11 @@ public class UIBookInfo : MonoBehaviour
 
             if ( _bookinf.UnlockingForDiamonds )
             {
-                Transform _ncb_derft = EndChapterWindowTF.Find("ContinueButtonRight").Find("Button");
-                _ncb_derft.ChildTxt("Amount").text = string.Empty;
-                _ncb_derft.ChildImg("KeyIcon").enabled = false;
+                Transform _ncb_tf = EndChapterWindowTF.Find("ContinueButtonRight").Find("Button");
+                _ncb_tf.ChildTxt("Amount").text = string.Empty;
+                _ncb_tf.ChildImg("KeyIcon").enabled = false;
                 
-                _ncb_derft.ChildTxt("Text").text = "              " + Localiz.G("InBookEndChapterNCButton");
+                _ncb_tf.ChildTxt("Text").text = "              " + Localiz.G("InBookEndChapterNCButton");
             }
 
             if ( !_reopen )
