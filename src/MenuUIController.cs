@@ -85,7 +85,7 @@ public class MenuUIController : MonoBehaviour
 
 	private void Adapt()
 	{
-		float _ratio = (float)UnityEngine.Screen.height / (float)UnityEngine.Screen.width;
+		float _ratio = (float)UnityEngine.Screen.height / UnityEngine.Screen.width;
 		float _diff = 1.7777778f / _ratio;
 
 		Action<RectTransform, bool> _resize = delegate(RectTransform _sv, bool _ipad_except)
@@ -124,8 +124,8 @@ public class MenuUIController : MonoBehaviour
 		LoadingScreen.transform.localScale = new Vector3(_splash_scale, _splash_scale, _splash_scale);
 
 		SponsorUI.Adapt();
-		PreBookUI.Adapt((float)UnityEngine.Screen.height / (float)UnityEngine.Screen.width / 1.7777778f);
-		VIPUI.Adapt((float)UnityEngine.Screen.height / (float)UnityEngine.Screen.width / 1.7777778f);
+		PreBookUI.Adapt((float)UnityEngine.Screen.height / UnityEngine.Screen.width / 1.7777778f);
+		VIPUI.Adapt((float)UnityEngine.Screen.height / UnityEngine.Screen.width / 1.7777778f);
 
 		StartCoroutine(ScrollToCR(1));
 	}
@@ -749,7 +749,7 @@ public class MenuUIController : MonoBehaviour
 	{
 		//Loading
 		LoadingScreenText.text = string.Format(Localiz.G("LoadingProgress"), _percent);
-		LoadingScreenFillLine.fillAmount = (float)_percent / 100.0f;
+		LoadingScreenFillLine.fillAmount = _percent / 100.0f;
 	}
 	
 	public void HideLoadingScreen()

@@ -43,7 +43,7 @@ public class SponsorScreenUIC : MonoBehaviour
     
     public void Adapt()
     {
-        float ratio = (float)Screen.height / (float)Screen.width;
+        float ratio = (float)Screen.height / Screen.width;
         float difference = (4.0f/3.0f) / ratio;
         float scale = ( 1.0f / difference );
         RootGO.transform.localScale = new Vector3(scale, scale, scale);

@@ -2116,7 +2116,7 @@ public class UIBookInfo : MonoBehaviour
                                       _label.horizontalOverflow = HorizontalWrapMode.Wrap;
 
                                       Vector3 _new_sd = _label.rectTransform.sizeDelta;
-                                      _new_sd.x             = ( (int)_ce.Type == (int)EChoiceEntryType.Simple ? 380f : 290f );
+                                      _new_sd.x             = ( _ce.Type == EChoiceEntryType.Simple ? 380f : 290f );
                                       _label.rectTransform.sizeDelta     = _new_sd;
 
                                       int _choice_type;
@@ -2124,7 +2124,7 @@ public class UIBookInfo : MonoBehaviour
 
                                       List<ChoiceInteractableOject> _outer_tf = new List<ChoiceInteractableOject>();
 
-                                      if ( (int)_ce.Type == (int)EChoiceEntryType.Simple )
+                                      if ( _ce.Type == EChoiceEntryType.Simple )
                                       {
                                       //now doesn't block for zero res
                                       _choice_type            =  (int)EChoiceEntryType.Simple;
@@ -2137,7 +2137,7 @@ public class UIBookInfo : MonoBehaviour
 
                                       List<string> _currencies = new List<string>( GetBookCurrencies() );
 
-                                      if ( (int)_ce.Type == (int)EChoiceEntryType.WithCondition )
+                                      if ( _ce.Type == EChoiceEntryType.WithCondition )
                                       {
                                       _price = ((ChoiceEntryWithCondition)_ce).CompareDisplayValue;
                                       _price_currency = ( (ChoiceEntryWithCondition)_ce ).CompareCurrency.ToLower();
@@ -2168,7 +2168,7 @@ public class UIBookInfo : MonoBehaviour
                                       _choice_contains_premium = true;
                                       }
 
-                                      bool _ep = ( (int)_ce.Type == (int)EChoiceEntryType.WithCondition ) ? ( (ChoiceEntryWithCondition)_ce ).CompareResult : ( (ChoiceEntryWithPrice)_ce ).EnoughResources;
+                                      bool _ep = ( _ce.Type == EChoiceEntryType.WithCondition ) ? ( (ChoiceEntryWithCondition)_ce ).CompareResult : ( (ChoiceEntryWithPrice)_ce ).EnoughResources;
                                       if ( !_ep && _choice_type >= 0 )
                                       {
                                       _blocked_state = true;
