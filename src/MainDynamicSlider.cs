@@ -212,12 +212,11 @@ public class MainDynamicSlider : MonoBehaviour {
 
             BlackPointPatternTF.gameObject.SetActive(true);
             float X = BlackPointPatternTF.anchoredPosition.x;
-            float offset = BlackPointOffset;
             X -= ((PlatesCount - 1) * BlackPointOffset) / 2;
             for (int i = 0; i < PlatesCount; i++) {
                 RectTransform _obj = HelpUI.DuplicateTF(BlackPointPatternTF);
                 Vector2 _pos = _obj.anchoredPosition;
-                _pos.x = X + i * offset;
+                _pos.x = X + i * BlackPointOffset;
                 _obj.anchoredPosition = _pos;
                 DuplicatedBlackPoints.Add(_obj.gameObject);
                 _obj.SetSiblingIndex(BlackPointPatternTF.GetSiblingIndex());

@@ -176,7 +176,6 @@ public class UIBookInfo : MonoBehaviour
         {
             Destroy(RootTF.Find("CoverCanvas").gameObject);
         }
-        Transform TopAndCharacterTF = RootTF.Find("TopAndCharacter");
         Transform topTF = RootTF.Find("TopAndCharacter").Find("Root");
         Transform TopBlockTF = topTF.Find("TopBlock");
 
@@ -284,7 +283,6 @@ public class UIBookInfo : MonoBehaviour
         List<string> _currencies           = new List<string>(GetBookCurrencies());
         _currencies.RemoveRange(0, 2);
 
-        Transform DynamicTopTF    = RootTF.Find("TopAndCharacter");
         Transform DynamicRootTF   = RootTF.Find("TopAndCharacter").Find("Root");
         Transform DynamicTopBlock = DynamicRootTF.Find("TopBlock");
 
@@ -501,7 +499,7 @@ public class UIBookInfo : MonoBehaviour
         AssetBundle _bundle = BC.GetUIBundle();
         string _bundle_root = "Assets/Bundles/" + BookID + "/BaseResources/UI/Root";
 
-        string FONTS_SUBFOLDER_STR = "Assets/Bundles/" + BookID + "/BaseResources/UI/Root" + "/Others/Fonts/";
+        string FONTS_SUBFOLDER_STR = _bundle_root + "/Others/Fonts/";
 
         Font  _main_font      = _bundle.LoadAsset<Font>(FONTS_SUBFOLDER_STR + "main_font.ttf");
         Font  _name_font      = _bundle.LoadAsset<Font>(FONTS_SUBFOLDER_STR + "character_name_font.ttf");
@@ -1351,7 +1349,6 @@ public class UIBookInfo : MonoBehaviour
             AvailableBookInfo _bookinf     = GameController.instance.ServerM.getBookInfoByID(BookID);
 
             int      _avch     = _bookinf.Profile.GetAvailableChaptersCount(_vip);
-            int      _maxch     = _bookinf.Profile.GetAvailableChaptersCount(true);
 
             EndChapterWindowTF.ChildImg("DarkBackground").color = new Color(0f, 0f, 0f, 1f);
 
@@ -1771,8 +1768,7 @@ public class UIBookInfo : MonoBehaviour
 
         if ( _txt_rt != null )
         {
-            float _y_offset = 0f;
-            _y_offset = BC.Meta.UITextPlateOffset;
+            float _y_offset = BC.Meta.UITextPlateOffset;
 
             _label.rectTransform.position    = _txt_rt.position;
             _label.rectTransform.localPosition = _label.rectTransform.localPosition + new Vector3(0, _y_offset / 2f, 0);
