@@ -86,7 +86,7 @@ public class MenuUIController : MonoBehaviour
 	private void Adapt()
 	{
 		float _ratio = (float)UnityEngine.Screen.height / UnityEngine.Screen.width;
-		float _diff = 1.7777778f / _ratio;
+		float _diff = 16f / 9f / _ratio;
 
 		Action<RectTransform, bool> _resize = delegate(RectTransform _sv, bool _ipad_except)
 		{
@@ -119,13 +119,13 @@ public class MenuUIController : MonoBehaviour
 
 
 		//SPLASH LOADING
-		_diff = 1.3333334f / _ratio;
+		_diff = 4f / 3f / _ratio;
 		float _splash_scale = 1f / _diff;
 		LoadingScreen.transform.localScale = new Vector3(_splash_scale, _splash_scale, _splash_scale);
 
 		SponsorUI.Adapt();
-		PreBookUI.Adapt((float)UnityEngine.Screen.height / UnityEngine.Screen.width / 1.7777778f);
-		VIPUI.Adapt((float)UnityEngine.Screen.height / UnityEngine.Screen.width / 1.7777778f);
+		PreBookUI.Adapt((float)UnityEngine.Screen.height / UnityEngine.Screen.width / (16f / 9f));
+		VIPUI.Adapt((float)UnityEngine.Screen.height / UnityEngine.Screen.width / (16f / 9f));
 
 		StartCoroutine(ScrollToCR(1));
 	}

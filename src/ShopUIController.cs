@@ -256,7 +256,7 @@ public class ShopUIController : MonoBehaviour
         
         int icon_id_start    = _diamonds ? 0 : 5;
         int global_id_finish = _diamonds ? 5 : 3;
-        EShopSection section = (EShopSection) (_diamonds ? 0 : 1);
+        EShopSection section = _diamonds ? EShopSection.Diamonds : EShopSection.Keys;
         
         Purchaser pur = ShopInfo.GetPurchaserComp();
         
@@ -466,7 +466,7 @@ public class ShopUIController : MonoBehaviour
                     TimersController.Instance.GetFinalTime(24*60*60, delegate(long _ticks) 
                     {
                         if (_ticks == -1)
-                            _ticks = DateTime.UtcNow.Ticks + (24L * 60L * 60L * 1000L * 10000L);
+                            _ticks = DateTime.UtcNow.Ticks + TimeSpan.TicksPerDay;
                         
                         GC.DataC.Data.AdData.GetDiamonds_DayCount = 0;
                         GC.DataC.Data.AdData.GetDiamonds_DayEnd = _ticks;
