@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 3 (Boot): the start, the catalogue unreachable, a card tap, the save across starts, the server time
+// Boot: the start, the catalogue unreachable, a card tap, the save across starts, the server time
 public class BootTests
 {
     // the genre rows as FillGenresList built them (the hidden pattern left out)

@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// Окно книги перед чтением и загрузка книги (issue 5, job 1); выход из книги и возвращение (job 6)
+// Окно книги перед чтением и загрузка книги; выход из книги и возвращение
 public class PreBookTests
 {
     static GameController GC => GameController.instance;

@@ -3,7 +3,7 @@ using DevToDev;
 using UnityEngine;
 using Xunit;
 
-// Issue 6 (Settings and menu): one test a job
+// Settings and menu: the settings screen and the testers' handlers, the back button, prompts after chapters, click sounds, the carousel, menu windows
 public class SettingsTests
 {
     static GameController GC => GameController.instance;
