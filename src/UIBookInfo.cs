@@ -555,13 +555,13 @@ public class UIBookInfo : MonoBehaviour
         ConsequencesBlock.ChildImg("WarnIcon").sprite = LSC(_bundle_root + "/Others/ConsequensesIcon/consequences_icon.png");
         TopBlockTF.ChildImg("PremiumResPlate").sprite = LSC(_bundle_root + "/Others/PremiumResourcesPlate/prem_resources_plate.png");
 
-        Transform _premt_pate_tf = TopBlockTF.Find("PremiumResPlate");
+        Transform _premium_plate_tf = TopBlockTF.Find("PremiumResPlate");
 
-        for ( int i = 0; i < _premt_pate_tf.childCount; i++ )
+        for ( int i = 0; i < _premium_plate_tf.childCount; i++ )
         {
-            if ( _premt_pate_tf.GetChild(i).gameObject.name == "plus_icon" )
+            if ( _premium_plate_tf.GetChild(i).gameObject.name == "plus_icon" )
             {
-                _premt_pate_tf.GetChild(i).gameObject.GetComponent<Image>().sprite = LSC(_bundle_root + "/Others/Shared/shared_plus_icon.png");
+                _premium_plate_tf.GetChild(i).gameObject.GetComponent<Image>().sprite = LSC(_bundle_root + "/Others/Shared/shared_plus_icon.png");
             }
         }
 
